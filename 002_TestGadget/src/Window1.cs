@@ -4,14 +4,10 @@ using System.Windows.Markup;
 
 namespace TestGadget
 {
-    public class Window1 : Grid, IComponentConnector
+    public partial class Window1 : Grid, IComponentConnector
     {
         private bool _contentLoaded;
-        public Window1()
-        {
-            InitializeComponent();
-        }
-        
+
         /// <summary>
         /// The flag makes this run once, so the layout resource is loaded into this Grid only on
         /// the first call.

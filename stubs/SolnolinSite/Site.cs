@@ -1,0 +1,281 @@
+// Stand-in for the Solnolin site (www.solnolin.com and p.solnolin.com), which can't be had here.
+// An HTTP server on this machine's loopback that ObnoZo's unchanged Solnolin client reaches as its
+// HTTP proxy (http_proxy=http://127.0.0.1:PORT). It serves a small catalogue of its own, in the
+// forms the client reads; anything else is 404.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace SolnolinSite
+{
+    public sealed class Site : IDisposable
+    {
+        /// <summary>
+        /// Items on one subcategory page.
+        /// </summary>
+        public const int PageSize = 4;
+
+        /// <summary>
+        /// Items in each subcategory: three pages.
+        /// </summary>
+        public const int ItemsPerSubcategory = 10;
+
+        static readonly string[] s_subcategoryNames = { "Classics", "Portraits", "Panoramas" };
+
+        // The categories by the ids that the client fixes.
+        static readonly Dictionary<int, string> s_categories = new Dictionary<int, string>
+        {
+            { 25, "Animals" }, { 67, "Cats" }, { 59, "Digital Art" }, { 69, "Dogs" }, { 58, "Fine Art" },
+            { 66, "Flowers & Gardens" }, { 60, "Holidays" }, { 45, "Military" }, { 33, "Nature Scenes" },
+            { 13, "Ocean Life" }, { 61, "People" }, { 56, "Space" }, { 55, "Specialty" }, { 49, "Sports" },
+            { 32, "Travel" }, { 42, "Vehicles" }
+        };
+
+        readonly TcpListener m_listener;
+        readonly Dictionary<int, int> m_votes = new Dictionary<int, int>();
+
+        public Site(int port)
+        {
+            m_listener = new TcpListener(IPAddress.Loopback, port);
+            m_listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// The address to give the client as its HTTP proxy.
+        /// </summary>
+        public Uri ProxyAddress
+        {
+            get { return new Uri("http://" + m_listener.LocalEndpoint + "/"); }
+        }
+
+        /// <summary>
+        /// The subcategory ids of a category, three each: 25 has 251, 252 and 253.
+        /// </summary>
+        public static IEnumerable<int> Subcategories(int catId)
+        {
+            for (int k = 1; k <= s_subcategoryNames.Length; k++)
+                yield return catId * 10 + k;
+        }
+
+        public static string SubcategoryName(int subId)
+        {
+            return s_categories[subId / 10] + " " + s_subcategoryNames[subId % 10 - 1];
+        }
+
+        /// <summary>
+        /// The item ids of a subcategory: 251 has 251001 to 251010.
+        /// </summary>
+        public static IEnumerable<int> Items(int subId)
+        {
+            for (int n = 1; n <= ItemsPerSubcategory; n++)
+                yield return subId * 1000 + n;
+        }
+
+        public static string ItemTitle(int itemId)
+        {
+            return SubcategoryName(itemId / 1000) + " No. " + itemId % 1000;
+        }
+
+        public int Votes(int itemId)
+        {
+            lock (m_votes)
+            {
+                int votes;
+                m_votes.TryGetValue(itemId, out votes);
+                return votes;
+            }
+        }
+
+        public void Dispose()
+        {
+            m_listener.Stop();
+        }
+
+        void Serve()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = m_listener.AcceptTcpClient();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                ThreadPool.QueueUserWorkItem(_ => Answer(client));
+            }
+        }
+
+        void Answer(TcpClient client)
+        {
+            using (client)
+            using (NetworkStream stream = client.GetStream())
+            {
+                try
+                {
+                    StreamReader reader = new StreamReader(stream, Encoding.ASCII);
+                    string[] request = (reader.ReadLine() ?? "").Split(' ');
+                    string host = null;
+                    for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                        if (line.StartsWith("Host:", StringComparison.OrdinalIgnoreCase))
+                            host = line.Substring(5).Trim();
+                    // As a proxy it is asked for whole addresses; asked directly, the Host header names the site.
+                    Uri uri = request.Length > 1 ? new Uri(new Uri("http://" + (host ?? "www.solnolin.com")), request[1]) : null;
+                    string type = null;
+                    byte[] body = null;
+                    try
+                    {
+                        body = uri == null ? null : Find(uri, out type);
+                    }
+                    catch (OverflowException)
+                    {
+                        // An id too long for a number names nothing here.
+                    }
+                    string status = body == null ? "404 Not Found" : "200 OK";
+                    if (body == null)
+                    {
+                        type = "text/html";
+                        body = Encoding.UTF8.GetBytes("<html><body>Not found.</body></html>");
+                    }
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + type
+                        + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
+                    stream.Write(body, 0, body.Length);
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
+        byte[] Find(Uri uri, out string type)
+        {
+            type = "text/html";
+            string path = uri.AbsolutePath;
+            Match m;
+            if (uri.Host == "p.solnolin.com")
+            {
+                type = "image/jpeg";
+                m = Regex.Match(path, @"^/ProThumbs/(\d+)/(\d+)_wallpaper(110|280)\.jpg$");
+                if (m.Success && IsItemFolder(m.Groups[1].Value, m.Groups[2].Value))
+                    return Picture(int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
+                m = Regex.Match(path, @"^/sym-cache/ProInternalUse/(\d+)/(\d+)_poster2000\.jpg$");
+                if (m.Success && IsItemFolder(m.Groups[1].Value, m.Groups[2].Value))
+                    return Picture(int.Parse(m.Groups[2].Value), 400);
+                return null;
+            }
+            if (uri.Host != "www.solnolin.com")
+                return null;
+            if (path == "/")
+            {
+                StringBuilder home = new StringBuilder();
+                foreach (KeyValuePair<int, string> cat in s_categories)
+                    home.AppendFormat("<a href=\"/g/{0}.html\">{1}</a><br>\n", cat.Key, Escape(cat.Value));
+                return Page("Solnolin", home.ToString());
+            }
+            m = Regex.Match(path, @"^/g/(\d+)\.html$");
+            if (m.Success && s_categories.ContainsKey(int.Parse(m.Groups[1].Value)))
+            {
+                int catId = int.Parse(m.Groups[1].Value);
+                StringBuilder links = new StringBuilder();
+                foreach (int subId in Subcategories(catId))
+                    links.AppendFormat("<a href=\"/g/{0}/{1}-sh.html\">{2}</a><br>\n", catId, subId, Escape(SubcategoryName(subId)));
+                return Page(s_categories[catId], links.ToString());
+            }
+            m = Regex.Match(path, @"^/g/(\d+)/(\d+)-sh(?:_(\d+))?\.html$");
+            if (m.Success && IsSubcategory(m.Groups[1].Value, m.Groups[2].Value))
+            {
+                int catId = int.Parse(m.Groups[1].Value), subId = int.Parse(m.Groups[2].Value);
+                int pageN = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0;
+                int pageCount = (ItemsPerSubcategory + PageSize - 1) / PageSize;
+                // Page 0 has no suffix, so "_0" is not a page name.
+                if ((m.Groups[3].Success && pageN == 0) || pageN >= pageCount)
+                    return null;
+                StringBuilder items = new StringBuilder();
+                items.AppendFormat("<p>Page {0} of {1}.</p>\n", pageN + 1, pageCount);
+                int i = 0;
+                foreach (int itemId in Items(subId))
+                    if (i++ / PageSize == pageN)
+                        items.AppendFormat("<a href=\"/g/{0}/{1}-sh/{2}.html\"><img src=\"http://p.solnolin.com/ProThumbs/{3}/{2}_wallpaper110.jpg\" alt=\"&quot;{4}&quot; &copy; Solnolin\"></a>\n",
+                            catId, subId, itemId, itemId % 100, Escape(ItemTitle(itemId)));
+                return Page(SubcategoryName(subId), items.ToString());
+            }
+            m = Regex.Match(path, @"^/g/(\d+)/(\d+)-sh/(\d+)\.html$");
+            if (m.Success && IsSubcategory(m.Groups[1].Value, m.Groups[2].Value) && IsItem(m.Groups[2].Value, m.Groups[3].Value))
+            {
+                int itemId = int.Parse(m.Groups[3].Value);
+                return Page(ItemTitle(itemId), string.Format("<img src=\"http://p.solnolin.com/ProThumbs/{0}/{1}_wallpaper280.jpg\" alt=\"{2}\">\n"
+                    + "<a href=\"http://p.solnolin.com/sym-cache/ProInternalUse/{0}/{1}_poster2000.jpg\">Download</a>\n"
+                    + "<a href=\"/g/poster/{0}/{1}_poster.html\">Buy a print</a>\n", itemId % 100, itemId, Escape(ItemTitle(itemId))));
+            }
+            m = Regex.Match(path, @"^/g/poster/(\d+)/(\d+)_poster\.html$");
+            if (m.Success && IsItemFolder(m.Groups[1].Value, m.Groups[2].Value))
+                return Page("Print of " + ItemTitle(int.Parse(m.Groups[2].Value)), "<p>Prints of this picture come in three sizes.</p>\n");
+            if (path == "/MessageBoard/MessageBoard.fcgi")
+            {
+                Match vote = Regex.Match(uri.Query, @"^\?sourceid=(\d+)&sourcetype=p&vote=(\d+)&action=quickvote$");
+                int itemId;
+                if (!vote.Success || !int.TryParse(vote.Groups[1].Value, out itemId) || !IsItem((itemId / 1000).ToString(), vote.Groups[1].Value))
+                    return null;
+                lock (m_votes)
+                    m_votes[itemId] = Votes(itemId) + 1;
+                return Page("Vote", "<p>Thank you for voting.</p>\n");
+            }
+            return null;
+        }
+
+        static bool IsSubcategory(string catId, string subId)
+        {
+            int cat = int.Parse(catId), sub;
+            return s_categories.ContainsKey(cat) && int.TryParse(subId, out sub) && sub / 10 == cat && sub % 10 >= 1 && sub % 10 <= s_subcategoryNames.Length;
+        }
+
+        static bool IsItem(string subId, string itemId)
+        {
+            int item;
+            return int.TryParse(itemId, out item) && (item / 1000).ToString() == subId && IsSubcategory((item / 10000).ToString(), subId)
+                && item % 1000 >= 1 && item % 1000 <= ItemsPerSubcategory;
+        }
+
+        // The folder is the item id's last two digits read as a number.
+        static bool IsItemFolder(string folder, string itemId)
+        {
+            int item;
+            return int.TryParse(itemId, out item) && IsItem((item / 1000).ToString(), itemId) && folder == (item % 100).ToString();
+        }
+
+        static string Escape(string text)
+        {
+            return WebUtility.HtmlEncode(text);
+        }
+
+        static byte[] Page(string title, string body)
+        {
+            return Encoding.UTF8.GetBytes("<html><head><title>" + Escape(title) + "</title></head><body>\n" + body + "</body></html>\n");
+        }
+
+        // A small picture of the item: its own colour, in the width asked for, 4:3.
+        static byte[] Picture(int itemId, int width)
+        {
+            using (Bitmap bmp = new Bitmap(width, width * 3 / 4))
+            using (Graphics g = Graphics.FromImage(bmp))
+            using (MemoryStream jpeg = new MemoryStream())
+            {
+                g.Clear(Color.FromArgb(itemId * 37 % 256, itemId * 73 % 256, itemId * 151 % 256));
+                g.FillEllipse(Brushes.White, width / 4, width / 8, width / 2, width * 3 / 8);
+                bmp.Save(jpeg, ImageFormat.Jpeg);
+                return jpeg.ToArray();
+            }
+        }
+    }
+}

@@ -116,272 +116,248 @@ internal partial class Module1
 		perAppDomainState = b.Progress.State.Uninit;
 	}
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_getFiberPtrId", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* _getFiberPtrId();
 
 	[DllImport("api-ms-win-crt-runtime-l1-1-0.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void _amsg_exit([In][MarshalAs(UnmanagedType.I4)] int p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "__security_init_cookie", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void __security_init_cookie();
 
-	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "Sleep", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "Sleep", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void Sleep([In][MarshalAs(UnmanagedType.U4)] uint milliseconds);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?dY@@YA?AVString@System@@PBDP@Exception@1@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[SuppressUnmanagedCodeSecurity]
-	public static extern void dy(string message, Exception loadFailureException);
+	/// <summary>
+	/// Reports that the module failed to load, with the exception that made it fail.
+	/// </summary>
+	public static void dy(string message, Exception loadFailureException)
+	{
+		throw new FileLoadException(message, loadFailureException);
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?dY@@YA?AVString@System@@PBD@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[SuppressUnmanagedCodeSecurity]
-	public static extern void dy(string message);
+	public static void dy(string message)
+	{
+		throw new FileLoadException(message);
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?dZ@@YAXXZ", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[SuppressUnmanagedCodeSecurity]
-	public static extern void dz();
+	/// <summary>
+	/// Nothing calls it.
+	/// </summary>
+	public static void dz()
+	{
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?ea@@YAXP@Exception@System@@0@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[SuppressUnmanagedCodeSecurity]
-	public static extern void ea(Exception e, Exception innerException);
+	/// <summary>
+	/// Reports a failure while cleaning up after a failed load, together with the failure that
+	/// started the clean-up; either may be missing.
+	/// </summary>
+	public static void ea(Exception e, Exception innerException)
+	{
+		List<Exception> exceptions = new List<Exception>();
+		if (e != null)
+		{
+			exceptions.Add(e);
+		}
+		if (innerException != null)
+		{
+			exceptions.Add(innerException);
+		}
+		throw new AggregateException("A nested exception occurred after the primary exception that caused the module to fail to load.", exceptions);
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?eb@@YAXP?$delegate@$$A6AXP@Object@System@@P@EventArgs@2@@Z@Event@2@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[SuppressUnmanagedCodeSecurity]
-	public static extern void eb(EventHandler exitHandler);
+	/// <summary>
+	/// Registers the handler that tears the module down when the AppDomain unloads or the
+	/// process exits.
+	/// </summary>
+	public static void eb(EventHandler exitHandler)
+	{
+		AppDomain.CurrentDomain.DomainUnload += exitHandler;
+		AppDomain.CurrentDomain.ProcessExit += exitHandler;
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_cexit@@YAXXZ", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("api-ms-win-crt-runtime-l1-1-0.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_cexit", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void _cexit();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_encode_pointer@@YAPAXPAX@Z", SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_encode_pointer", SetLastError = true)]
 	public static extern unsafe void* _encode_pointer(void* ptr);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_decode_pointer@@YAPAXPAX@Z", SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_decode_pointer", SetLastError = true)]
 	public static extern unsafe void* _decode_pointer(void* ptr);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_encoded_null@@YAPAXXZ", SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_encoded_null", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* _encoded_null();
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?__FrameUnwindFilter@@YAHPAU_EXCEPTION_POINTERS@@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("vcruntime140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* __formal);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?RegCloseKey@@YAJPAUHKEY__@@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("advapi32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "RegCloseKey", SetLastError = true)]
 	public static extern unsafe int RegCloseKey(HKEY__* hKey);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?RegOpenKeyExW@@YAJPAUHKEY__@@PEB_WKPAPAU1@@Z", SetLastError = true)]
+	[DllImport("advapi32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "RegOpenKeyExW", SetLastError = true)]
 	public static extern unsafe int RegOpenKeyExW(HKEY__* hKey, char* lpSubKey, uint ulOptions, uint samDesired, HKEY__** phkResult);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?delete@@YAXPAX@Z", SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void delete(void* __ptr);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?RegQueryValueExW@@YAJPAUHKEY__@@PEB_WPA_KPA_KPBEPA_K@Z", SetLastError = true)]
+	[DllImport("advapi32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "RegQueryValueExW", SetLastError = true)]
 	public static extern unsafe int RegQueryValueExW(HKEY__* hKey, char* lpValueName, uint* lpReserved, uint* lpType, byte* lpData, uint* lpcbData);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?new@@YAPAX_K@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* @new(ulong size);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?GetCurrentThreadId@@YAKXZ", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "GetCurrentThreadId", SetLastError = true)]
 	public static extern uint GetCurrentThreadId();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?GetWindowRect@@YAHPEAUHWND__@@PEAUtagRECT@@@Z", SetLastError = true)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "GetWindowRect", SetLastError = true)]
 	public static extern unsafe int GetWindowRect(HWND__* hWnd, tagRECT* lpRect);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?GetUserDefaultUILanguage@@YAGXZ", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "GetUserDefaultUILanguage", SetLastError = true)]
 	public static extern ushort GetUserDefaultUILanguage();
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?SetForegroundWindow@@YAHPAUHWND__@@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SetForegroundWindow", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int SetForegroundWindow(HWND__* hWnd);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?LockResource@@YAPAXPAX@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "LockResource", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* LockResource(void* hResData);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?ShellAboutW@@YAHPAUHWND__@@PEB_W1PAUHICON__@@@Z", SetLastError = true)]
+	[DllImport("shell32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "ShellAboutW", SetLastError = true)]
 	public static extern unsafe int ShellAboutW(HWND__* hWnd, char* szApp, char* szOtherStuff, HICON__* hIcon);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?FindWindowW@@YAPAUHWND__@@PEB_W0@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "FindWindowW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe HWND__* FindWindowW(char* lpWindowName, char* lpClassName);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?DeleteObject@@YAHPAX@Z", SetLastError = true)]
+	[DllImport("gdi32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "DeleteObject", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int DeleteObject(void* _00ho);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?LoadIconW@@YAPAUHICON__@@PAUHINSTANCE__@@PEB_W@Z", SetLastError = true)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "LoadIconW", SetLastError = true)]
 	public static extern unsafe HICON__* LoadIconW(HINSTANCE__* hInstance, char* lpIconName);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?SizeofResource@@YAIPAUHINSTANCE__@@PAUHRSRC__@@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SizeofResource", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe uint SizeofResource(HINSTANCE__* hModule, HRSRC__* hResInfo);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?LoadLibraryW@@YAPAUHINSTANCE__@@PEB_W@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "LoadLibraryW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe HINSTANCE__* LoadLibraryW(char* lpLibFileName);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?GlobalAlloc@@YAPAXI_K@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "GlobalAlloc", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* GlobalAlloc(uint uFlags, ulong dwBytes);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?SetWindowPos@@YAHPAUHWND__@@0HHHHI@Z", SetLastError = true)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SetWindowPos", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int SetWindowPos(HWND__* hWnd, HWND__* hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?GetModuleHandleW@@YAPAUHINSTANCE__@@PEB_W@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "GetModuleHandleW", SetLastError = true)]
 	public static extern unsafe HINSTANCE__* GetModuleHandleW(char* lpModuleName);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?ShowWindow@@YAHPAUHWND__@@H@Z", SetLastError = true)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "ShowWindow", SetLastError = true)]
 	public static extern unsafe int ShowWindow(HWND__* hWnd, int nCmdShow);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?LoadResource@@YAPAXPAUHINSTANCE__@@PAUHRSRC__@@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "LoadResource", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* LoadResource(HINSTANCE__* hModule, HRSRC__* hResInfo);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?FindResourceW@@YAPAUHRSRC__@@PAUHINSTANCE__@@PEB_W1@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "FindResourceW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe HRSRC__* FindResourceW(HINSTANCE__* hModule, char* lpName, char* lpType);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?SendMessageW@@YA_JPAUHWND__@@I_J_J@Z", SetLastError = true)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SendMessageW", SetLastError = true)]
 	public static extern unsafe long SendMessageW(HWND__* hWnd, uint Msg, ulong wParam, long lParam);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?FindResourceExW@@YAPAUHRSRC__@@PAUHINSTANCE__@@PEB_W1G@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "FindResourceExW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe HRSRC__* FindResourceExW(HINSTANCE__* hModule, char* lpName, char* lpType, ushort wLanguage);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?FreeResource@@YAHPAX@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "FreeResource", SetLastError = true)]
 	public static extern unsafe int FreeResource(void* hResData);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?CloseHandle@@YAHPAX@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "CloseHandle", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int CloseHandle(void* hObject);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?SHGetFolderPathAndSubDirW@@YAJPAUHWND__@@HPAXIPEB_W1@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("shell32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SHGetFolderPathAndSubDirW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int SHGetFolderPathAndSubDirW(HWND__* hwnd, int csidl, void* hToken, uint dwFlags, char* pszSubDir, char* pszPath);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?PathAppendW@@YAHPEB_W0@Z", SetLastError = true)]
+	[DllImport("shlwapi.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "PathAppendW", SetLastError = true)]
 	public static extern unsafe int PathAppendW(char* pszPath, char* pszMore);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?MultiByteToWideChar@@YAHIIPBDHPA_WH@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "MultiByteToWideChar", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int MultiByteToWideChar(uint CodePage, uint dwFlags, sbyte* lpMultiByteStr, int cchMultiByte, char* lpWideCharStr, int cchWideChar);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?CreateFileW@@YAPAXPB_WIIPAU_SECURITY_ATTRIBUTES@@IIPAX@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "CreateFileW", SetLastError = true)]
 	public static extern unsafe void* CreateFileW(char* lpFileName, uint dwDesiredAccess, uint dwShareMode, _SECURITY_ATTRIBUTES* lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTemplateFile);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?ReadFile@@YAHPAXPBXIPAIPAU_OVERLAPPED@@@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "ReadFile", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int ReadFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToRead, uint* lpNumberOfBytesRead, _OVERLAPPED* lpOverlapped);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_atoi@@YAHPBD@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "atoi", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int atoi(sbyte* str);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_malloc@@YAPAX_K@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* ed(ulong cb);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?SetFilePointer@@YAIPAXHPAHI@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SetFilePointer", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe uint SetFilePointer(void* hFile, int lDistanceToMove, int* lpDistanceToMoveHigh, uint dwMoveMethod);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?FindFirstFileW@@YAPAXPB_WPAU_WIN32_FIND_DATAW@@@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "FindFirstFileW", SetLastError = true)]
 	public static extern unsafe void* FindFirstFileW(char* lpFileName, _WIN32_FIND_DATAW* lpFindFileData);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?wcscat_s@@YAHPA_W_KPB0@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcscat_s", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int wcscat_s(char* strDest, ulong numberOfElements, char* strSource);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?LoadLibraryA@@YAPAUHINSTANCE__@@PBD@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "LoadLibraryA", SetLastError = true)]
 	public static extern unsafe HINSTANCE__* LoadLibraryA(sbyte* lpLibFileName);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?MessageBoxW@@YAHPAUHWND__@@PB_W1I@Z", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "MessageBoxW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int MessageBoxW(HWND__* hWnd, char* lpText, char* lpCaption, uint uType);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?CreateFileMappingW@@YAPAXPAXPAU_SECURITY_ATTRIBUTES@@IIIPB_W@Z", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "CreateFileMappingW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* CreateFileMappingW(void* hFile, _SECURITY_ATTRIBUTES* lpFileMappingAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, char* lpName);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "GetLastError", SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "GetLastError", SetLastError = true)]
 	public static extern uint GetLastError();
 
 	internal static void RunAppExitCallback()

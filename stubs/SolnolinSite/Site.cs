@@ -206,8 +206,9 @@ namespace SolnolinSite
                 int i = 0;
                 foreach (int itemId in Items(subId))
                     if (i++ / PageSize == pageN)
-                        items.AppendFormat("<a href=\"/g/{0}/{1}-sh/{2}.html\"><img src=\"http://p.solnolin.com/ProThumbs/{3}/{2}_wallpaper110.jpg\" alt=\"&quot;{4}&quot; &copy; Solnolin\"></a>\n",
-                            catId, subId, itemId, itemId % 100, Escape(ItemTitle(itemId)));
+                        // Each item is linked twice: its thumbnail, then its title.
+                        items.AppendFormat("<a href=\"/g/{0}/{1}-sh/{2}.html\"><img src=\"http://p.solnolin.com/ProThumbs/{3}/{2}_wallpaper110.jpg\" alt=\"&quot;{4}&quot; &copy; Solnolin\"></a>\n"
+                            + "<a href=\"/g/{0}/{1}-sh/{2}.html\">{4}</a><br>\n", catId, subId, itemId, itemId % 100, Escape(ItemTitle(itemId)));
                 return Page(SubcategoryName(subId), items.ToString());
             }
             m = Regex.Match(path, @"^/g/(\d+)/(\d+)-sh/(\d+)\.html$");

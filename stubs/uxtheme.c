@@ -80,7 +80,8 @@ HRESULT DrawThemeTextEx(void *hTheme, void *hdc, int32_t iPartId, int32_t iState
 /* Not in Windows: the last text drawn (its length, or -1 before any) and its options. */
 int32_t UxThemeStandInLastText(WCHAR *pszText, int32_t cchMax)
 {
-	memcpy(pszText, last_text, (last_length < cchMax ? (last_length < 0 ? 0 : last_length) : cchMax) * sizeof(WCHAR));
+	int32_t n = last_length < 0 ? 0 : last_length;
+	memcpy(pszText, last_text, (n < cchMax ? n : cchMax) * sizeof(WCHAR));
 	return last_length;
 }
 

@@ -70,12 +70,7 @@ internal partial class WpfGadgetHost
         {
             try
             {
-                XmlDocument dom = new XmlDocument();
-                dom.XmlResolver = null;
-                if (File.Exists(path))
-                {
-                    dom.Load(path);
-                }
+                XmlDocument dom = ReadSettingsFile(path);
                 XmlElement root = dom.DocumentElement;
                 if (root == null)
                 {
@@ -119,22 +114,30 @@ internal partial class WpfGadgetHost
         string path = Module1.WpfGetSettingsFile();
         lock (settingsLock)
         {
-            if (!File.Exists(path))
-            {
-                return null;
-            }
             try
             {
-                XmlDocument dom = new XmlDocument();
-                dom.XmlResolver = null;
-                dom.Load(path);
-                return (XmlElement)dom.SelectSingleNode("/WpfGadgets/Gadget[@Id='" + id.ToString() + "']");
+                return (XmlElement)ReadSettingsFile(path).SelectSingleNode("/WpfGadgets/Gadget[@Id='" + id.ToString() + "']");
             }
             catch (XmlException)
             {
                 return null;
             }
         }
+    }
+
+    /// <summary>
+    /// The settings file, or an empty document where there is none yet. A null resolver keeps the
+    /// loader from fetching external entities or DTDs.
+    /// </summary>
+    private static XmlDocument ReadSettingsFile(string path)
+    {
+        XmlDocument dom = new XmlDocument();
+        dom.XmlResolver = null;
+        if (File.Exists(path))
+        {
+            dom.Load(path);
+        }
+        return dom;
     }
 
     /// <summary>

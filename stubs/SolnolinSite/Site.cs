@@ -167,11 +167,11 @@ namespace SolnolinSite
             {
                 type = "image/jpeg";
                 m = Regex.Match(path, @"^/ProThumbs/(\d+)/(\d+)_wallpaper(110|280)\.jpg$");
-                if (m.Success && IsItemFolder(m.Groups[1].Value, m.Groups[2].Value))
-                    return Picture(int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
+                if (m.Success && IsItemFolder(m.Groups[1].Value, Number(m, 2)))
+                    return Picture(Number(m, 2), Number(m, 3));
                 m = Regex.Match(path, @"^/sym-cache/ProInternalUse/(\d+)/(\d+)_poster2000\.jpg$");
-                if (m.Success && IsItemFolder(m.Groups[1].Value, m.Groups[2].Value))
-                    return Picture(int.Parse(m.Groups[2].Value), 400);
+                if (m.Success && IsItemFolder(m.Groups[1].Value, Number(m, 2)))
+                    return Picture(Number(m, 2), 400);
                 return null;
             }
             if (uri.Host != "www.solnolin.com")
@@ -184,19 +184,19 @@ namespace SolnolinSite
                 return Page("Solnolin", home.ToString());
             }
             m = Regex.Match(path, @"^/g/(\d+)\.html$");
-            if (m.Success && s_categories.ContainsKey(int.Parse(m.Groups[1].Value)))
+            if (m.Success && s_categories.ContainsKey(Number(m, 1)))
             {
-                int catId = int.Parse(m.Groups[1].Value);
+                int catId = Number(m, 1);
                 StringBuilder links = new StringBuilder();
                 foreach (int subId in Subcategories(catId))
                     links.AppendFormat("<a href=\"/g/{0}/{1}-sh.html\">{2}</a><br>\n", catId, subId, Escape(SubcategoryName(subId)));
                 return Page(s_categories[catId], links.ToString());
             }
             m = Regex.Match(path, @"^/g/(\d+)/(\d+)-sh(?:_(\d+))?\.html$");
-            if (m.Success && IsSubcategory(m.Groups[1].Value, m.Groups[2].Value))
+            if (m.Success && IsSubcategory(Number(m, 1), Number(m, 2)))
             {
-                int catId = int.Parse(m.Groups[1].Value), subId = int.Parse(m.Groups[2].Value);
-                int pageN = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0;
+                int catId = Number(m, 1), subId = Number(m, 2);
+                int pageN = m.Groups[3].Success ? Number(m, 3) : 0;
                 int pageCount = (ItemsPerSubcategory + PageSize - 1) / PageSize;
                 // Page 0 has no suffix, so "_0" is not a page name.
                 if ((m.Groups[3].Success && pageN == 0) || pageN >= pageCount)
@@ -212,22 +212,22 @@ namespace SolnolinSite
                 return Page(SubcategoryName(subId), items.ToString());
             }
             m = Regex.Match(path, @"^/g/(\d+)/(\d+)-sh/(\d+)\.html$");
-            if (m.Success && IsSubcategory(m.Groups[1].Value, m.Groups[2].Value) && IsItem(m.Groups[2].Value, m.Groups[3].Value))
+            if (m.Success && IsSubcategory(Number(m, 1), Number(m, 2)) && Number(m, 3) / 1000 == Number(m, 2) && IsItem(Number(m, 3)))
             {
-                int itemId = int.Parse(m.Groups[3].Value);
+                int itemId = Number(m, 3);
                 return Page(ItemTitle(itemId), string.Format("<img src=\"http://p.solnolin.com/ProThumbs/{0}/{1}_wallpaper280.jpg\" alt=\"{2}\">\n"
                     + "<a href=\"http://p.solnolin.com/sym-cache/ProInternalUse/{0}/{1}_poster2000.jpg\">Download</a>\n"
                     + "<a href=\"/g/poster/{0}/{1}_poster.html\">Buy a print</a>\n", itemId % 100, itemId, Escape(ItemTitle(itemId))));
             }
             m = Regex.Match(path, @"^/g/poster/(\d+)/(\d+)_poster\.html$");
-            if (m.Success && IsItemFolder(m.Groups[1].Value, m.Groups[2].Value))
-                return Page("Print of " + ItemTitle(int.Parse(m.Groups[2].Value)), "<p>Prints of this picture come in three sizes.</p>\n");
+            if (m.Success && IsItemFolder(m.Groups[1].Value, Number(m, 2)))
+                return Page("Print of " + ItemTitle(Number(m, 2)), "<p>Prints of this picture come in three sizes.</p>\n");
             if (path == "/MessageBoard/MessageBoard.fcgi")
             {
                 Match vote = Regex.Match(uri.Query, @"^\?sourceid=(\d+)&sourcetype=p&vote=(\d+)&action=quickvote$");
-                int itemId;
-                if (!vote.Success || !int.TryParse(vote.Groups[1].Value, out itemId) || !IsItem((itemId / 1000).ToString(), vote.Groups[1].Value))
+                if (!vote.Success || !IsItem(Number(vote, 1)))
                     return null;
+                int itemId = Number(vote, 1);
                 lock (m_votes)
                     m_votes[itemId] = Votes(itemId) + 1;
                 return Page("Vote", "<p>Thank you for voting.</p>\n");
@@ -235,24 +235,26 @@ namespace SolnolinSite
             return null;
         }
 
-        static bool IsSubcategory(string catId, string subId)
+        // A group of digits as a number; one too long throws OverflowException, which Answer takes as 404.
+        static int Number(Match m, int group)
         {
-            int cat = int.Parse(catId), sub;
-            return s_categories.ContainsKey(cat) && int.TryParse(subId, out sub) && sub / 10 == cat && sub % 10 >= 1 && sub % 10 <= s_subcategoryNames.Length;
+            return int.Parse(m.Groups[group].Value);
         }
 
-        static bool IsItem(string subId, string itemId)
+        static bool IsSubcategory(int catId, int subId)
         {
-            int item;
-            return int.TryParse(itemId, out item) && (item / 1000).ToString() == subId && IsSubcategory((item / 10000).ToString(), subId)
-                && item % 1000 >= 1 && item % 1000 <= ItemsPerSubcategory;
+            return s_categories.ContainsKey(catId) && subId / 10 == catId && subId % 10 >= 1 && subId % 10 <= s_subcategoryNames.Length;
         }
 
-        // The folder is the item id's last two digits read as a number.
-        static bool IsItemFolder(string folder, string itemId)
+        static bool IsItem(int itemId)
         {
-            int item;
-            return int.TryParse(itemId, out item) && IsItem((item / 1000).ToString(), itemId) && folder == (item % 100).ToString();
+            return IsSubcategory(itemId / 10000, itemId / 1000) && itemId % 1000 >= 1 && itemId % 1000 <= ItemsPerSubcategory;
+        }
+
+        // The folder is the item id's last two digits read as a number, so "07" is no folder.
+        static bool IsItemFolder(string folder, int itemId)
+        {
+            return IsItem(itemId) && folder == (itemId % 100).ToString();
         }
 
         static string Escape(string text)

@@ -122,6 +122,16 @@ namespace Tests
                 Assert.Equal(Color.Black, Strip(form, "mgnTop").BackColor);
                 Assert.Equal(1, marginsSet);
                 Assert.Equal(new DwmMargins(8, 10, 20, 6), LastMargins(form));
+
+                // Whole-window glass comes back whole-window, and its strip still covers the client after a resize.
+                Dwm.Glass[form].Margins = DwmMargins.EntireWindow;
+                DwmEnableComposition(0);
+                Send(form, 0x031E, IntPtr.Zero);
+                DwmEnableComposition(1);
+                Send(form, 0x031E, IntPtr.Zero);
+                Assert.Equal(DwmMargins.EntireWindow, LastMargins(form));
+                form.Width += 42;
+                Assert.Equal(form.ClientSize.Width, Strip(form, "mgnLeft").Width);
             }
         }
 

@@ -156,9 +156,10 @@ namespace GlassLib.Controls
                 mgnBottom.OnCompositionChanged(sender, e);
                 // only set margins while glass is enabled
                 if (Dwm.Glass[this].Enabled) {
-                    // Glass margins are taken from the strip sizes, so a left strip 8 pixels wide
-                    // gives a left margin of 8.
-                    Dwm.Glass[this].Margins = new DwmMargins(mgnLeft.Width, mgnRight.Width, mgnTop.Height, mgnBottom.Height);
+                    // Whole-window glass is applied again as it was. Other glass margins are taken
+                    // from the strip sizes, so a left strip 8 pixels wide gives a left margin of 8.
+                    Dwm.Glass[this].Margins = Dwm.Glass[this].Margins.IsEntireWindow ? DwmMargins.EntireWindow
+                        : new DwmMargins(mgnLeft.Width, mgnRight.Width, mgnTop.Height, mgnBottom.Height);
                 }
             }
         }

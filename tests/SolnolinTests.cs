@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -11,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    // O1, O5, O6 and the links of O3, through ObnoZo's Solnolin client against the stand-in site.
+    // O1, O4, O5, O6 and the links of O3, through ObnoZo's Solnolin client against the stand-in site.
     public class SolnolinTests
     {
         static readonly Site s_site = new Site(0);
@@ -49,6 +50,45 @@ namespace Tests
             Assert.Equal("Animals Portraits No. 10", api.CurrentItems[9].Desc);
             Assert.Equal("© Solnolin", api.CurrentItems[9].Copy);
             Assert.Equal(252, api.ItemLinks[252010]);
+        }
+
+        [Fact]
+        public void SecondCategoryGetsEveryItemOfItsSubcategoryOnce()
+        {
+            // As MainWindow joins the client: each SubcategoriesDownloaded asks for one subcategory's
+            // items, and the client's completions run one at a time, as on MainWindow's dispatcher.
+            SynchronizationContext.SetSynchronizationContext(new OneThread());
+            Solnolin api = new Solnolin(true);
+            string catName = null, subcatName = null;
+            api.SubcategoriesDownloaded += (s, e) => api.GetItems(catName, subcatName = api.DownloadedSubcategories.Keys.Last());
+            foreach (string pick in new[] { "Animals", "Flowers & Gardens" })
+            {
+                catName = pick;
+                Wait(h => api.ItemsDownloaded += h, () => api.GetSubcategories(pick));
+                Assert.Equal(Site.Items(api.DownloadedSubcategories[subcatName]), api.CurrentItems.Select(i => i.Id));
+                api.Renew();
+            }
+        }
+
+        // Runs posted work in order on a thread of its own, as a dispatcher does.
+        sealed class OneThread : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> m_queue = new BlockingCollection<Action>();
+
+            public OneThread()
+            {
+                new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    foreach (Action action in m_queue.GetConsumingEnumerable())
+                        action();
+                }) { IsBackground = true }.Start();
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                m_queue.Add(() => d(state));
+            }
         }
 
         [Fact]

@@ -160,9 +160,8 @@ namespace ObnoZo
                 });
             this.m_wApi.SubcategoriesDownloaded += new System.EventHandler(delegate(object source, System.EventArgs o)
             {
-                    // This picks a random subcategory by walking the key enumerator. It is always
-                    // moved at least once, so n = 0 and n = 1 both give the first key. Example:
-                    // with Count 4, n is 0..3, giving keys 1,1,2,3, so the last key is never
+                    // This picks a random subcategory by walking the key enumerator n + 1 times.
+                    // Example: with Count 4, n is 0..3, giving keys 1,2,3,4, so each key can be
                     // chosen.
                     System.Collections.IEnumerator enumerator = this.m_wApi.DownloadedSubcategories.Keys.GetEnumerator();
                     int n = this.m_rnd.Next(this.m_wApi.DownloadedSubcategories.Count);
@@ -172,7 +171,7 @@ namespace ObnoZo
                         enumerator.MoveNext();
                         nIndex++;
                     }
-                    while (nIndex < n);
+                    while (nIndex <= n);
                     this.m_strSubcategory = (enumerator.Current as string);
                     // The chosen subcategory is stored as well because the Share and Download
                     // buttons build the item URL from it.
@@ -235,12 +234,12 @@ namespace ObnoZo
                         try
                         {
                             string strSubject = "Check out Solnolin Images!";
-                            // "%0A%0D" puts encoded line breaks into the mailto body. The text is
-                            // not otherwise escaped, so characters such as & in the URL or tooltip
-                            // will cut the body short.
+                            // "%0A%0D" puts encoded line breaks into the mailto body. The URL and
+                            // tooltip are escaped, so characters such as & in them do not cut the
+                            // body short.
                             string strMessageBody = (("Hey {Friend\'s Name Here}," + "%0A%0D" + "%0A%0D" + "Check this image out: ") 
-                                        + (this.m_wApi.GetItemUrl(this.m_wApi.Categories[this.m_strCategory], this.m_strSubcategory, this.m_wApi.CurrentItems[this.m_iCurrentImageIndex].Id, 0) + ". It is called \""));
-                            strMessageBody = (strMessageBody + (this.imgImage.ToolTip + "\" - you can download higher resolution versions for your computer, or even buy prints of it!"));
+                                        + (System.Uri.EscapeDataString(this.m_wApi.GetItemUrl(this.m_wApi.Categories[this.m_strCategory], this.m_strSubcategory, this.m_wApi.CurrentItems[this.m_iCurrentImageIndex].Id, 0)) + ". It is called \""));
+                            strMessageBody = (strMessageBody + (System.Uri.EscapeDataString(System.Convert.ToString(this.imgImage.ToolTip)) + "\" - you can download higher resolution versions for your computer, or even buy prints of it!"));
                             strMessageBody = (strMessageBody + ("%0A%0D" + "%0A%0D" + "{Your Name Here}"));
                             Process.Start(string.Format("mailto:?subject={0}&body={1}", strSubject, strMessageBody));
                         }
@@ -424,10 +423,10 @@ namespace ObnoZo
                 bdr.ToolTip = item.Desc;
                 bdr.MouseLeftButtonUp += new System.Windows.Input.MouseButtonEventHandler(delegate(object e, System.Windows.Input.MouseButtonEventArgs o)
                 {
-                        // Clicking a thumbnail scrolls by its distance from the current index.
-                        // This assumes the strip order matches the item order, which the
-                        // reordering in AnimateImagePreview does not keep.
-                        this.ScrollSideItems((this.spList.Children.IndexOf(bdr) - this.m_iCurrentImageIndex));
+                        // Clicking a thumbnail scrolls by its item's distance from the current
+                        // index. The item's place in CurrentItems is used, since the strip is
+                        // reordered by AnimateImagePreview.
+                        this.ScrollSideItems((this.m_wApi.CurrentItems.IndexOf(((SolnolinItem)(bdr.Tag))) - this.m_iCurrentImageIndex));
                     });
                 this.spList.Children.Add(bdr);
             }
@@ -670,6 +669,16 @@ namespace ObnoZo
         
         private void ReportError()
         {
+            this.m_lblProgress.Content = "An error has occurred.";
+            this.AnimateOpacity(this.m_lblProgress, true, 300);
+            this.m_tmrProgress.IsEnabled = false;
+            this.SetProgressBarValue(0, true);
+            this.AnimateOpacity(this.pbProgress, false, 300);
+            // The selection is cleared, so that picking any category, the same one too, starts a
+            // new load.
+            this.m_cbCategorySelection.SelectedItem = null;
+            this.m_cbCategorySelection.IsEnabled = true;
+            this.AnimateOpacity(this.m_cbCategorySelection, true, 300);
         }
         
         [System.Diagnostics.DebuggerNonUserCode()]

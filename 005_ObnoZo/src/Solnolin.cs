@@ -232,7 +232,6 @@ namespace ObnoZo
 
             // The special names are resolved only after SubcategoriesDownloaded fires. The handler
             // then removes itself and continues with the stored names.
-            SubcategoriesDownloaded += SubcatDownloaded;
             switch (subcatName)
             {
                 case CategoryNewest:
@@ -240,6 +239,7 @@ namespace ObnoZo
                 case CategoryHighestRated:
                 case CategoryEditorsPicks:
                     //Continue when subcategories have been downloaded
+                    SubcategoriesDownloaded += SubcatDownloaded;
                     return;
                 default:
                     break;

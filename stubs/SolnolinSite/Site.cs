@@ -148,7 +148,7 @@ namespace SolnolinSite
                         body = Encoding.UTF8.GetBytes("<html><body>Not found.</body></html>");
                     }
                     byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + type
-                        + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                        + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
                     stream.Write(head, 0, head.Length);
                     stream.Write(body, 0, body.Length);
                 }

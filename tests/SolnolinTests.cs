@@ -37,6 +37,27 @@ namespace Tests
             return api;
         }
 
+        // Runs posted work in order on a thread of its own, as a dispatcher does.
+        sealed class OneThread : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> m_queue = new BlockingCollection<Action>();
+
+            public OneThread()
+            {
+                new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    foreach (Action action in m_queue.GetConsumingEnumerable())
+                        action();
+                }) { IsBackground = true }.Start();
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                m_queue.Add(() => d(state));
+            }
+        }
+
         [Fact]
         public void CategoryGivesSubcategoriesAndThenAllItemsOfOne()
         {
@@ -67,27 +88,6 @@ namespace Tests
                 Wait(h => api.ItemsDownloaded += h, () => api.GetSubcategories(pick));
                 Assert.Equal(Site.Items(api.DownloadedSubcategories[subcatName]), api.CurrentItems.Select(i => i.Id));
                 api.Renew();
-            }
-        }
-
-        // Runs posted work in order on a thread of its own, as a dispatcher does.
-        sealed class OneThread : SynchronizationContext
-        {
-            readonly BlockingCollection<Action> m_queue = new BlockingCollection<Action>();
-
-            public OneThread()
-            {
-                new Thread(() =>
-                {
-                    SetSynchronizationContext(this);
-                    foreach (Action action in m_queue.GetConsumingEnumerable())
-                        action();
-                }) { IsBackground = true }.Start();
-            }
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                m_queue.Add(() => d(state));
             }
         }
 

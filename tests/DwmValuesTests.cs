@@ -16,6 +16,10 @@ namespace Tests
             Assert.False(new DwmMargins(-1, -1, -1, 0).IsEntireWindow);
             DwmMargins m = new DwmMargins(1, 2, 3, 4) { IsEntireWindow = true };
             Assert.Equal(DwmMargins.EntireWindow, m);
+            m.IsEntireWindow = false;
+            Assert.Equal(DwmMargins.None, m);
+            m = new DwmMargins(1, 2, 3, 4) { IsEntireWindow = false };
+            Assert.Equal(new DwmMargins(1, 2, 3, 4), m);
         }
 
         [Fact]

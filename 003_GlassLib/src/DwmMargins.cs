@@ -59,14 +59,16 @@ namespace GlassLib
         /// </summary>
         public Boolean IsEntireWindow
         {
-            // True only when all four sides are -1. A single -1 side does not count.
+            // True only when all four sides are -1. A single -1 side does not count. Setting false
+            // turns whole-window glass off, to no glass; other margins stay as they are.
             get { return Equals(EntireWindow); }
             set
             {
-                LeftWidth = EntireWindow.LeftWidth;
-                TopHeight = EntireWindow.TopHeight;
-                RightWidth = EntireWindow.RightWidth;
-                BottomHeight = EntireWindow.BottomHeight;
+                DwmMargins margins = value ? EntireWindow : (IsEntireWindow ? None : this);
+                LeftWidth = margins.LeftWidth;
+                TopHeight = margins.TopHeight;
+                RightWidth = margins.RightWidth;
+                BottomHeight = margins.BottomHeight;
             }
         }
 

@@ -106,7 +106,7 @@ namespace Tests
             Assert.Same(tests, Module1.ResolveResource(null, new ResolveEventArgs("unlocalizable.Tests.g.en.resources")));
             Assembly xunit = typeof(FactAttribute).Assembly;
             Assert.Same(xunit, Module1.ResolveResource(null, new ResolveEventArgs(xunit.GetName().Name + ".Properties.resources")));
-            Assert.Throws<FileNotFoundException>(() => Module1.ResolveResource(null, new ResolveEventArgs("Nowhere.g.resources")));
+            Assert.Null(Module1.ResolveResource(null, new ResolveEventArgs("Nowhere.g.resources")));
         }
     }
 }

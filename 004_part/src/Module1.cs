@@ -873,8 +873,9 @@ internal partial class Module1
 				return assembly;
 			}
 		}
-		// Reached only when no loaded assembly has the requested name.
-		throw new FileNotFoundException();
+		// Reached only when no loaded assembly has the requested name. A null return lets the
+		// resource lookup go on as it would without this handler.
+		return null;
 	}
 
 	internal static Assembly ResolveAssembly(object sender, ResolveEventArgs args)
@@ -886,9 +887,9 @@ internal partial class Module1
 		{
 			WpfGadgetSourceInfo package = HostedGadgets.list[(uint)currentThreadId].Package;
 			AssemblyName assemblyName = new AssemblyName(args.Name);
-			// The request's culture is tried before the current UI culture, the current culture,
-			// en-US, en and the package root.
-			string text = WpfMapFilePath(package.Source, assemblyName.Name + ".dll", assemblyName.CultureInfo.IetfLanguageTag);
+			// The request's culture, if it names one, is tried before the current UI culture, the
+			// current culture, en-US, en and the package root.
+			string text = WpfMapFilePath(package.Source, assemblyName.Name + ".dll", assemblyName.CultureInfo?.IetfLanguageTag);
 			if (File.Exists(text))
 			{
 				return Assembly.LoadFile(text);

@@ -33,7 +33,4 @@ internal partial class Module1
 {
 	// Whether the AppDomain's resolve handlers are added.
 	internal static bool g_fAppDomainSetup;
-
-	// The LCID the gadgets' menus were last localized for.
-	internal static int g_dwLastLcid;
 }

@@ -105,6 +105,9 @@ internal partial class WpfGadgetHost : Grid
 
     private bool fSidebarExiting;
 
+    // The LCID this gadget's menu was last localized for.
+    private int dwLastLcid;
+
     private System.Windows.Threading.DispatcherFrame dfDispatcherFrame;
 
     unsafe private HWND__* GetHWND()
@@ -129,7 +132,7 @@ internal partial class WpfGadgetHost : Grid
 
     private void CreateContextMenu()
     {
-        Module1.g_dwLastLcid = Module1.GetLCID();
+        this.dwLastLcid = Module1.GetLCID();
         ContextMenu menu = new ContextMenu();
         menu.Opened += new RoutedEventHandler(this.OnOpenedClosedMenu);
         menu.Closed += new RoutedEventHandler(this.OnOpenedClosedMenu);
@@ -504,9 +507,8 @@ internal partial class WpfGadgetHost : Grid
         {
             int dwLcid = Module1.GetLCID();
             // The language can change while gadgets run. The menu headers are rebuilt only when
-            // the locale id differs from the last one used. That id is shared through Module1, so
-            // after one gadget refreshes its menu, the others compare against the updated value.
-            if (dwLcid != Module1.g_dwLastLcid)
+            // the locale id differs from the last one this gadget's menu was localized for.
+            if (dwLcid != this.dwLastLcid)
             {
                 this.miBring.Header = Module1.GetLocString(30);
                 this.miAdd.Header = Module1.GetLocString(31);
@@ -525,7 +527,7 @@ internal partial class WpfGadgetHost : Grid
                 }
                 this.miOptions.Header = Module1.GetLocString(37);
                 this.miClose.Header = Module1.GetLocString(38);
-                Module1.g_dwLastLcid = dwLcid;
+                this.dwLastLcid = dwLcid;
             }
         }
 
@@ -626,7 +628,10 @@ internal partial class WpfGadgetHost : Grid
         {
             ParserContext parser = new ParserContext();
             parser.BaseUri = new Uri(this.package.BaseUri);
-            this.content = (FrameworkElement)XamlReader.Load(File.OpenRead(this.package.BaseUri), parser);
+            using (FileStream stream = File.OpenRead(this.package.BaseUri))
+            {
+                this.content = (FrameworkElement)XamlReader.Load(stream, parser);
+            }
         }
         else
         {

@@ -71,6 +71,22 @@ namespace Tests
             Assert.Equal("Animals Portraits No. 10", api.CurrentItems[9].Desc);
             Assert.Equal("© Solnolin", api.CurrentItems[9].Copy);
             Assert.Equal(252, api.ItemLinks[252010]);
+            Assert.Equal(Site.Items(252).Where(Site.IsPremium), api.CurrentItems.Where(i => i.PremiumOnly).Select(i => i.Id));
+        }
+
+        [Fact]
+        public void NewestListingGivesAllItsPagesAndItsOwnItemLinks()
+        {
+            // The newest listing goes by its name, which stands in DownloadedSubcategories with the id -1.
+            Solnolin api = WithSubcategories("Dogs");
+            api.DownloadedSubcategories[Solnolin.CategoryNewest] = -1;
+            api.GetItems("Dogs", Solnolin.CategoryNewest);
+            Wait(h => api.ItemsDownloaded += h, () => api.GetSubcategories("Dogs"));
+            Assert.Equal(Site.Newest(69), api.CurrentItems.Select(i => i.Id));
+            string page = api.GetItemUrl(69, Solnolin.CategoryNewest, 692003, 0);
+            Assert.Equal("http://www.solnolin.com/g/69/nw-nw/692003.html", page);
+            using (WebClient wc = new WebClient())
+                Assert.Contains("Dogs Portraits No. 3", wc.DownloadString(page));
         }
 
         [Fact]

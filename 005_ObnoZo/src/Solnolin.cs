@@ -116,17 +116,17 @@ namespace ObnoZo
         string GetSubcategoryUrl(int catId, object subcatName, int pageN)
         {
             if (subcatName as string == Solnolin.CategoryNewest)
-                return (s_strSolnolinUrlPrefix + catId + "/nw-" + (pageN == 0 ? "" : "_" + pageN) + "nw.html");
+                return (s_strSolnolinUrlPrefix + catId + "/nw-nw" + (pageN == 0 ? "" : "_" + pageN) + ".html");
             return (s_strSolnolinUrlPrefix + catId + "/" + subcatName + "-sh" + (pageN == 0 ? "" : "_" + pageN) + ".html");
         }
 
         public string GetItemUrl(int catId, object subcatName, int itemId, int pageN)
         {
-            // The name passed in is swapped for its id from DownloadedSubcategories, so the name
-            // must be a key there.
-            subcatName = DownloadedSubcategories[subcatName as string];
+            // Any name but the newest is swapped for its id from DownloadedSubcategories, so the
+            // name must be a key there.
             if (subcatName as string == Solnolin.CategoryNewest)
                 return (s_strSolnolinUrlPrefix + catId + "/nw-nw/" + itemId + (pageN == 0 ? "" : "_" + pageN) + ".html");
+            subcatName = DownloadedSubcategories[subcatName as string];
             return (s_strSolnolinUrlPrefix + catId + "/" + subcatName + "-sh/" + itemId + (pageN == 0 ? "" : "_" + pageN) + ".html");
         }
 
@@ -335,7 +335,7 @@ namespace ObnoZo
                                 SolnolinItem temp = new SolnolinItem();
                                 temp.Desc = Unescape(desc.Substring(j0, c0 - j0));
                                 temp.Copy = Unescape(desc.Substring(j0 + c0 + 1));
-                                temp.PremiumOnly = result.IndexOf("unlimitedonly", m.Index) < result.IndexOf("alt=", m.Index) + 5;
+                                temp.PremiumOnly = result.IndexOf("unlimitedonly", m.Index, j - m.Index) > -1;
                                 temp.Id = shId;
 
                                 tempItems.Add(temp);
@@ -373,7 +373,7 @@ namespace ObnoZo
         {
             // &amp; is replaced after the others so that "&amp;lt;" becomes "&lt;" rather than
             // "<".
-            return txt.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "\"").Replace("&amp;", "&").Replace("&copy;","©");
+            return txt.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&").Replace("&copy;","©");
         }
 
         private bool ContainsItem(List<SolnolinItem> items, int itemId)

@@ -79,6 +79,26 @@ namespace SolnolinSite
                 yield return subId * 1000 + n;
         }
 
+        /// <summary>
+        /// The newest listing of a category: every item of its subcategories, highest id first.
+        /// </summary>
+        public static IEnumerable<int> Newest(int catId)
+        {
+            List<int> items = new List<int>();
+            foreach (int subId in Subcategories(catId))
+                items.AddRange(Items(subId));
+            items.Reverse();
+            return items;
+        }
+
+        /// <summary>
+        /// Every fifth item is for subscribers only; its thumbnail carries the "unlimitedonly" class.
+        /// </summary>
+        public static bool IsPremium(int itemId)
+        {
+            return itemId % 5 == 0;
+        }
+
         public static string ItemTitle(int itemId)
         {
             return SubcategoryName(itemId / 1000) + " No. " + itemId % 1000;
@@ -192,27 +212,31 @@ namespace SolnolinSite
                     links.AppendFormat("<a href=\"/g/{0}/{1}-sh.html\">{2}</a><br>\n", catId, subId, Escape(SubcategoryName(subId)));
                 return Page(s_categories[catId], links.ToString());
             }
-            m = Regex.Match(path, @"^/g/(\d+)/(\d+)-sh(?:_(\d+))?\.html$");
-            if (m.Success && IsSubcategory(Number(m, 1), Number(m, 2)))
+            // A subcategory's listing, or the category's newest listing (nw-nw).
+            m = Regex.Match(path, @"^/g/(\d+)/(?:(\d+)-sh|nw-nw)(?:_(\d+))?\.html$");
+            if (m.Success && (m.Groups[2].Success ? IsSubcategory(Number(m, 1), Number(m, 2)) : s_categories.ContainsKey(Number(m, 1))))
             {
-                int catId = Number(m, 1), subId = Number(m, 2);
+                int catId = Number(m, 1);
+                List<int> listed = new List<int>(m.Groups[2].Success ? Items(Number(m, 2)) : Newest(catId));
+                string listing = m.Groups[2].Success ? m.Groups[2].Value + "-sh" : "nw-nw";
                 int pageN = m.Groups[3].Success ? Number(m, 3) : 0;
-                int pageCount = (ItemsPerSubcategory + PageSize - 1) / PageSize;
+                int pageCount = (listed.Count + PageSize - 1) / PageSize;
                 // Page 0 has no suffix, so "_0" is not a page name.
                 if ((m.Groups[3].Success && pageN == 0) || pageN >= pageCount)
                     return null;
                 StringBuilder items = new StringBuilder();
                 items.AppendFormat("<p>Page {0} of {1}.</p>\n", pageN + 1, pageCount);
                 int i = 0;
-                foreach (int itemId in Items(subId))
+                foreach (int itemId in listed)
                     if (i++ / PageSize == pageN)
                         // Each item is linked twice: its thumbnail, then its title.
-                        items.AppendFormat("<a href=\"/g/{0}/{1}-sh/{2}.html\"><img src=\"http://p.solnolin.com/ProThumbs/{3}/{2}_wallpaper110.jpg\" alt=\"&quot;{4}&quot; &copy; Solnolin\"></a>\n"
-                            + "<a href=\"/g/{0}/{1}-sh/{2}.html\">{4}</a><br>\n", catId, subId, itemId, itemId % 100, Escape(ItemTitle(itemId)));
-                return Page(SubcategoryName(subId), items.ToString());
+                        items.AppendFormat("<a href=\"/g/{0}/{1}/{2}.html\"><img{5} src=\"http://p.solnolin.com/ProThumbs/{3}/{2}_wallpaper110.jpg\" alt=\"&quot;{4}&quot; &copy; Solnolin\"></a>\n"
+                            + "<a href=\"/g/{0}/{1}/{2}.html\">{4}</a><br>\n", catId, listing, itemId, itemId % 100, Escape(ItemTitle(itemId)),
+                            IsPremium(itemId) ? " class=\"unlimitedonly\"" : "");
+                return Page(m.Groups[2].Success ? SubcategoryName(Number(m, 2)) : "Newest in " + s_categories[catId], items.ToString());
             }
-            m = Regex.Match(path, @"^/g/(\d+)/(\d+)-sh/(\d+)\.html$");
-            if (m.Success && IsSubcategory(Number(m, 1), Number(m, 2)) && Number(m, 3) / 1000 == Number(m, 2) && IsItem(Number(m, 3)))
+            m = Regex.Match(path, @"^/g/(\d+)/(?:(\d+)-sh|nw-nw)/(\d+)\.html$");
+            if (m.Success && IsItem(Number(m, 3)) && Number(m, 3) / 10000 == Number(m, 1) && (!m.Groups[2].Success || Number(m, 3) / 1000 == Number(m, 2)))
             {
                 int itemId = Number(m, 3);
                 return Page(ItemTitle(itemId), string.Format("<img src=\"http://p.solnolin.com/ProThumbs/{0}/{1}_wallpaper280.jpg\" alt=\"{2}\">\n"

@@ -76,6 +76,9 @@ namespace ObnoZo
         
         private bool _contentLoaded;
         
+        // The gadget's images folder, beside this assembly in the gadget folder.
+        private static readonly string s_strImageFolder = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(MainWindow).Assembly.Location), "images");
+        
         public MainWindow()
         {
             this.m_tmrProgress = new System.Windows.Threading.DispatcherTimer();
@@ -92,10 +95,9 @@ namespace ObnoZo
             }
             this.Loaded += new RoutedEventHandler(this.OnLoaded);
             this.MouseWheel += new MouseWheelEventHandler(this.OnMouseWheel);
-            // The full path is resolved against the current working directory, not the assembly
-            // folder.
-            this.imgLogo.Source = new BitmapImage(new System.Uri(System.IO.Path.GetFullPath("images\\wslogo.png"), System.UriKind.RelativeOrAbsolute));
-            this.vbBgImg.Source = new BitmapImage(new System.Uri(System.IO.Path.GetFullPath("images\\bgimg.png"), System.UriKind.RelativeOrAbsolute));
+            // The full path is taken from the gadget folder, not the current working directory.
+            this.imgLogo.Source = new BitmapImage(new System.Uri(System.IO.Path.Combine(s_strImageFolder, "wslogo.png"), System.UriKind.RelativeOrAbsolute));
+            this.vbBgImg.Source = new BitmapImage(new System.Uri(System.IO.Path.Combine(s_strImageFolder, "bgimg.png"), System.UriKind.RelativeOrAbsolute));
             this.SetupToolButtonImage(this.btnShare, "sh");
             this.SetupToolButtonImage(this.btnBack, "pr");
             this.SetupToolButtonImage(this.btnCats, "ct");
@@ -113,6 +115,11 @@ namespace ObnoZo
                 return;
             }
             this.m_cbCategorySelection.IsEnabled = false;
+            // A slideshow that goes on after an error stops once another category is picked.
+            if ((this.m_tmrSideItems != null))
+            {
+                this.m_tmrSideItems.Stop();
+            }
             this.m_lblProgress.Content = "Connecting to server...";
             this.m_strCategory = (this.m_cbCategorySelection.SelectedItem as string);
             this.AnimateOpacity(this.m_cbCategorySelection, false, 300);
@@ -121,9 +128,10 @@ namespace ObnoZo
             this.AnimateOpacity(this.imgImageOld, true, 0);
             this.AnimateOpacity(this.imgImage, true, 0);
             this.m_wApi.GetSubcategories(this.m_strCategory);
+            // Each pick gets a timer of its own, so the Tick handler below is the only one. The
+            // earlier timer is already off, or the check above would have returned.
+            this.m_tmrProgress = new System.Windows.Threading.DispatcherTimer();
             this.m_tmrProgress.Interval = System.TimeSpan.FromSeconds(0.5);
-            // A new anonymous handler is added each time a category is picked and is never
-            // removed. After n selections, each tick runs n increments.
             this.m_tmrProgress.Tick += delegate(object s, System.EventArgs o)
             {
                 // This tries a step of 5. Once that would pass Maximum, it falls back to 0.5
@@ -317,7 +325,7 @@ namespace ObnoZo
         private void SetupToolButtonImage(System.Windows.Controls.Button btnInstance, string strPrefix)
         {
             System.Windows.Controls.Image img = new System.Windows.Controls.Image();
-            img.Source = System.Windows.Media.Imaging.BitmapFrame.Create(new System.Uri(("images/" + (strPrefix + ".png")), System.UriKind.Relative));
+            img.Source = System.Windows.Media.Imaging.BitmapFrame.Create(new System.Uri(System.IO.Path.Combine(s_strImageFolder, (strPrefix + ".png")), System.UriKind.Absolute));
             btnInstance.Content = img;
             btnInstance.Opacity = 0.6;
             btnInstance.MouseEnter += new System.Windows.Input.MouseEventHandler(delegate(object e, System.Windows.Input.MouseEventArgs o)
@@ -471,9 +479,9 @@ namespace ObnoZo
                 // Direction comes from the wrapped index, so wrapping from the last item to 0
                 // counts as a backward step, and going back from 0 to the last counts as forward.
                 bool fIsForward = (nOldIndex < this.m_iCurrentImageIndex);
-                // The timer stays off until the new full-size image finishes downloading in
-                // GetImage. Every scroll from the wheel, the buttons, thumbnail clicks or ticks is
-                // ignored until then, because the guard above checks IsEnabled.
+                // The timer stays off until the new full-size image finishes downloading, or
+                // fails, in GetImage. Every scroll from the wheel, the buttons, thumbnail clicks
+                // or ticks is ignored until then, because the guard above checks IsEnabled.
                 this.m_tmrSideItems.IsEnabled = false;
                 // Going forward, the old preview is the one shown before. Going back, it is the
                 // last thumbnail in the strip, which is moved to the top once the strip has
@@ -616,8 +624,7 @@ namespace ObnoZo
                             this.AnimateOpacity(this.m_lblProgress, false, 2000);
                             this.AnimateOpacity(this.pbProgress, false, 2000);
                         }
-                        // Scrolling is enabled again only after the main image has arrived. If the
-                        // download fails, the slideshow stays stopped.
+                        // Scrolling is enabled again once the main image has arrived, or has failed.
                         this.m_tmrSideItems.IsEnabled = true;
                         this.imgImage.ToolTip = this.m_wApi.CurrentItems[this.m_iCurrentImageIndex].Desc;
                         // The zoom direction is picked at random: in from 1.5 to 1, or out from 1
@@ -655,6 +662,8 @@ namespace ObnoZo
             {
                     if ((o == this.imgImage))
                     {
+                        // The slideshow goes on with the next item.
+                        this.m_tmrSideItems.IsEnabled = true;
                         this.ReportError();
                     }
                 });

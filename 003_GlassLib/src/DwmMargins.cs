@@ -62,14 +62,7 @@ namespace GlassLib
             // True only when all four sides are -1. A single -1 side does not count. Setting false
             // turns whole-window glass off, to no glass; other margins stay as they are.
             get { return Equals(EntireWindow); }
-            set
-            {
-                DwmMargins margins = value ? EntireWindow : (IsEntireWindow ? None : this);
-                LeftWidth = margins.LeftWidth;
-                TopHeight = margins.TopHeight;
-                RightWidth = margins.RightWidth;
-                BottomHeight = margins.BottomHeight;
-            }
+            set { this = value ? EntireWindow : (IsEntireWindow ? None : this); }
         }
 
         //constructor

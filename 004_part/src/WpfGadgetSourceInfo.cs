@@ -44,12 +44,6 @@ class WpfGadgetSourceInfo
                 // GetAttribute returns an empty string rather than null when wpfClass is absent.
                 sWpfClass = HostNav.GetAttribute("wpfClass", "");
             }
-            XPathNavigator PermNav =
-                Nav.SelectSingleNode("/gadget/hosts/host/permissions");
-            if (PermNav != null)
-            {
-                sPermissions = PermNav.Value;
-            }
             // When the manifest has no host base element, sBaseUri is still null here, and
             // Path.GetDirectoryName(null) returns null, so BaseDirectory is null too.
             sBaseDir = Path.GetDirectoryName(sBaseUri);
@@ -84,6 +78,12 @@ class WpfGadgetSourceInfo
             if (DNav != null)
             {
                 sDescription = DNav.Value;
+            }
+            XPathNavigator PermNav =
+                Nav.SelectSingleNode("/gadget/hosts/host/permissions");
+            if (PermNav != null)
+            {
+                sPermissions = PermNav.Value;
             }
         }
     }

@@ -89,13 +89,13 @@ namespace Tests
         public void ModuleStartsOnceAndUnloadsOnce()
         {
             Module1.WpfMapFilePath(m_dir, "a.dll", null);
-            Assert.Equal(b.Progress.State.Completed, Module1.perAppDomainState);
-            Assert.Equal(1, Module1.ay);
-            Assert.True(Module1.au);
+            Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.perAppDomainState);
+            Assert.Equal(1, Module1.initializedDomainCount);
+            Assert.True(Module1.initializedPerProcess);
             Module1.DomainUnload(null, EventArgs.Empty);
             Module1.DomainUnload(null, EventArgs.Empty);
-            Assert.Equal(0, Module1.ay);
-            Assert.False(Module1.au);
+            Assert.Equal(0, Module1.initializedDomainCount);
+            Assert.False(Module1.initializedPerProcess);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ using System.Threading;
 /// The module's start-up and unload state, as Initialize, Cleanup, DomainUnload and
 /// UninitializeProcess use it.
 /// </summary>
-internal static class b
+internal static class CrtImplementationDetails
 {
 	internal static class Progress
 	{
@@ -22,7 +22,7 @@ internal static class b
 	/// <summary>
 	/// The module's data; nothing of it is read.
 	/// </summary>
-	internal struct i
+	internal struct ModuleData
 	{
 	}
 
@@ -32,7 +32,7 @@ internal static class b
 	[StructLayout(LayoutKind.Sequential)]
 	internal struct LanguageSupport
 	{
-		internal d errorMessage;
+		internal gcroot errorMessage;
 	}
 }
 
@@ -40,7 +40,7 @@ internal static class b
 /// A GCHandle kept as a 64-bit integer, as ReleaseHandle and SetErrorMessage read it.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-internal struct d
+internal struct gcroot
 {
 	internal long handle;
 }
@@ -62,23 +62,23 @@ internal partial class Module1
 	internal static uint __native_vcclrit_reason = uint.MaxValue;
 
 	// Whether the per-process part is initialized.
-	internal static bool au;
+	internal static bool initializedPerProcess;
 
 	// Whether the native part is initialized.
-	internal static bool ax;
+	internal static bool initializedNative;
 
 	// How many AppDomains have initialized the module.
-	internal static int ay;
+	internal static int initializedDomainCount;
 
 	// Whether the native part was started by this module, so that its unload must end it.
-	internal static bool bb;
+	internal static bool initializedNativeFromCctor;
 
 	/// <summary>
 	/// The module's start-up: runs Initialize once per AppDomain, when the module is first used.
 	/// </summary>
 	static unsafe Module1()
 	{
-		b.LanguageSupport languageSupport = default(b.LanguageSupport);
+		CrtImplementationDetails.LanguageSupport languageSupport = default(CrtImplementationDetails.LanguageSupport);
 		languageSupport.errorMessage.handle = GCHandle.ToIntPtr(GCHandle.Alloc(null)).ToInt64();
 		try
 		{
@@ -93,7 +93,7 @@ internal partial class Module1
 	/// <summary>
 	/// Whether the module has per-process state: the global managed objects.
 	/// </summary>
-	internal static bool ct()
+	internal static bool HasPerProcess()
 	{
 		return true;
 	}
@@ -101,7 +101,7 @@ internal partial class Module1
 	/// <summary>
 	/// Whether the module has native initializers: it has none, so the native CRT is not started.
 	/// </summary>
-	internal static bool cu()
+	internal static bool HasNative()
 	{
 		return false;
 	}
@@ -110,47 +110,47 @@ internal partial class Module1
 	/// Steps the vtable, native, per-process and per-AppDomain states, then registers the unload.
 	/// A failure leaves the message of the step it failed in.
 	/// </summary>
-	internal static unsafe void df(b.LanguageSupport* e)
+	internal static unsafe void InitializeStates(CrtImplementationDetails.LanguageSupport* e)
 	{
 		defaultDomainFlag = AppDomain.CurrentDomain.IsDefaultAppDomain();
 
-		SetErrorMessage((d*)e, "The C++ module failed to load during vtable initialization.\n");
-		vtablesState = b.Progress.State.Started;
-		vtablesState = b.Progress.State.Completed;
+		SetErrorMessage((gcroot*)e, "The C++ module failed to load during vtable initialization.\n");
+		vtablesState = CrtImplementationDetails.Progress.State.Started;
+		vtablesState = CrtImplementationDetails.Progress.State.Completed;
 
-		SetErrorMessage((d*)e, "The C++ module failed to load during native initialization.\n");
-		nativeState = b.Progress.State.Started;
-		if (cu() && !ax && __native_startup_state == __enative_startup_state.__uninitialized)
+		SetErrorMessage((gcroot*)e, "The C++ module failed to load during native initialization.\n");
+		nativeState = CrtImplementationDetails.Progress.State.Started;
+		if (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized)
 		{
 			__native_startup_state = __enative_startup_state.__initializing;
 			__security_init_cookie();
 			__native_startup_state = __enative_startup_state.__initialized;
-			bb = true;
-			ax = true;
+			initializedNativeFromCctor = true;
+			initializedNative = true;
 		}
-		nativeState = b.Progress.State.Completed;
+		nativeState = CrtImplementationDetails.Progress.State.Completed;
 
-		SetErrorMessage((d*)e, "The C++ module failed to load during process initialization.\n");
-		perProcessState = b.Progress.State.Started;
-		if (ct() && !au)
+		SetErrorMessage((gcroot*)e, "The C++ module failed to load during process initialization.\n");
+		perProcessState = CrtImplementationDetails.Progress.State.Started;
+		if (HasPerProcess() && !initializedPerProcess)
 		{
-			au = true;
+			initializedPerProcess = true;
 		}
-		perProcessState = b.Progress.State.Completed;
+		perProcessState = CrtImplementationDetails.Progress.State.Completed;
 
-		SetErrorMessage((d*)e, "The C++ module failed to load during appdomain initialization.\n");
-		perAppDomainState = b.Progress.State.Started;
-		perAppDomainState = b.Progress.State.Completed;
+		SetErrorMessage((gcroot*)e, "The C++ module failed to load during appdomain initialization.\n");
+		perAppDomainState = CrtImplementationDetails.Progress.State.Started;
+		perAppDomainState = CrtImplementationDetails.Progress.State.Completed;
 
-		SetErrorMessage((d*)e, "The C++ module failed to load during registration for the unload events.\n");
-		eb(new EventHandler(DomainUnload));
+		SetErrorMessage((gcroot*)e, "The C++ module failed to load during registration for the unload events.\n");
+		RegisterModuleUninitializer(new EventHandler(DomainUnload));
 		entered = 1;
 	}
 
 	/// <summary>
 	/// The process-level teardown, run by the last AppDomain to unload.
 	/// </summary>
-	internal static unsafe void di()
+	internal static unsafe void UninitializeLastDomain()
 	{
 		UninitializeProcess(null);
 	}

@@ -16,16 +16,16 @@ using Microsoft.Win32;
 internal partial class Module1
 {
 	[FixedAddressValueType]
-	internal static b.Progress.State vtablesState;
+	internal static CrtImplementationDetails.Progress.State vtablesState;
 
 	[FixedAddressValueType]
 	internal static bool defaultDomainFlag;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State perAppDomainState;
+	internal static CrtImplementationDetails.Progress.State perAppDomainState;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State nativeState;
+	internal static CrtImplementationDetails.Progress.State nativeState;
 
 	[FixedAddressValueType]
 	internal static int uninitialized;
@@ -34,7 +34,7 @@ internal partial class Module1
 	internal static int entered;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State perProcessState;
+	internal static CrtImplementationDetails.Progress.State perProcessState;
 
 	[FixedAddressValueType]
 	internal static ulong __exit_list_size_app_domain;
@@ -46,7 +46,7 @@ internal partial class Module1
 	internal static unsafe delegate*<void>* __onexitend_app_domain;
 
 	[FixedAddressValueType]
-	internal static b.i moduleData;
+	internal static CrtImplementationDetails.ModuleData moduleData;
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsSafeForManagedCode()
@@ -78,7 +78,7 @@ internal partial class Module1
 	{
 		// Initialization is needed if per-domain setup has not run, or if the native CRT startup
 		// has not run yet in a module that needs it.
-		return (ct() && !au) || (cu() && !ax && __native_startup_state == __enative_startup_state.__uninitialized);
+		return (HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	internal static void ResetEntered()
@@ -98,22 +98,22 @@ internal partial class Module1
 
 	internal static void ResetVtablesState()
 	{
-		vtablesState = b.Progress.State.Uninit;
+		vtablesState = CrtImplementationDetails.Progress.State.Uninit;
 	}
 
 	internal static void ResetNativeState()
 	{
-		nativeState = b.Progress.State.Uninit;
+		nativeState = CrtImplementationDetails.Progress.State.Uninit;
 	}
 
 	internal static void ResetPerProcessState()
 	{
-		perProcessState = b.Progress.State.Uninit;
+		perProcessState = CrtImplementationDetails.Progress.State.Uninit;
 	}
 
 	internal static void ResetPerAppDomainState()
 	{
-		perAppDomainState = b.Progress.State.Uninit;
+		perAppDomainState = CrtImplementationDetails.Progress.State.Uninit;
 	}
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_getFiberPtrId", SetLastError = true)]
@@ -135,12 +135,12 @@ internal partial class Module1
 	/// <summary>
 	/// Reports that the module failed to load, with the exception that made it fail.
 	/// </summary>
-	public static void dy(string message, Exception loadFailureException)
+	public static void ThrowModuleLoadException(string message, Exception loadFailureException)
 	{
 		throw new FileLoadException(message, loadFailureException);
 	}
 
-	public static void dy(string message)
+	public static void ThrowModuleLoadException(string message)
 	{
 		throw new FileLoadException(message);
 	}
@@ -156,7 +156,7 @@ internal partial class Module1
 	/// Reports a failure while cleaning up after a failed load, together with the failure that
 	/// started the clean-up; either may be missing.
 	/// </summary>
-	public static void ea(Exception e, Exception innerException)
+	public static void ThrowNestedModuleLoadException(Exception e, Exception innerException)
 	{
 		List<Exception> exceptions = new List<Exception>();
 		if (e != null)
@@ -174,7 +174,7 @@ internal partial class Module1
 	/// Registers the handler that tears the module down when the AppDomain unloads or the
 	/// process exits.
 	/// </summary>
-	public static void eb(EventHandler exitHandler)
+	public static void RegisterModuleUninitializer(EventHandler exitHandler)
 	{
 		AppDomain.CurrentDomain.DomainUnload += exitHandler;
 		AppDomain.CurrentDomain.ProcessExit += exitHandler;
@@ -330,7 +330,7 @@ internal partial class Module1
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* ed(ulong cb);
+	public static extern unsafe void* malloc(ulong cb);
 
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, EntryPoint = "SetFilePointer", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
@@ -367,20 +367,20 @@ internal partial class Module1
 
 	/// <summary>
 	/// Order matters: exit callbacks run first, and only then is the CRT shut down through _cexit.
-	/// The bb flag makes the _cexit call happen once. Afterwards the startup state goes back to
-	/// uninitialized so a later load can start over.
+	/// The initializedNativeFromCctor flag makes the _cexit call happen once. Afterwards the
+	/// startup state goes back to uninitialized so a later load can start over.
 	/// </summary>
 	internal static unsafe int UninitializeProcess(void* cookie)
 	{
 		_exit_callback();
-		au = false;
-		if (bb)
+		initializedPerProcess = false;
+		if (initializedNativeFromCctor)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			bb = false;
+			initializedNativeFromCctor = false;
 		}
-		ax = false;
+		initializedNative = false;
 		return 0;
 	}
 
@@ -396,55 +396,55 @@ internal partial class Module1
 			// The decrement result is captured before the exit callbacks run, so the decision to
 			// run process-wide teardown rests on this domain's own decrement and not on a later
 			// read.
-			bool lastDomain = Interlocked.Decrement(ref ay) == 0;
+			bool lastDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
 			_app_exit_callback();
 			// Only the domain that brings the count to zero runs the process-level teardown. Any
 			// earlier domain must leave the shared native state in place for the others.
 			if (lastDomain)
 			{
-				di();
+				UninitializeLastDomain();
 			}
 		}
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal static unsafe void Cleanup(b.LanguageSupport* e, Exception innerException)
+	internal static unsafe void Cleanup(CrtImplementationDetails.LanguageSupport* e, Exception innerException)
 	{
 		try
 		{
 			// This mirrors DomainUnload. It is used when initialization fails after the counter
 			// was raised, so the count drops back and the last domain still tears down.
-			bool lastDomain = Interlocked.Decrement(ref ay) == 0;
+			bool lastDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
 			RunAppExitCallback();
 			if (lastDomain)
 			{
-				di();
+				UninitializeLastDomain();
 			}
 		}
 		catch (Exception ex)
 		{
 			// A failure during cleanup is reported together with the exception that caused the
 			// cleanup, so neither one is lost.
-			ea(innerException, ex);
+			ThrowNestedModuleLoadException(innerException, ex);
 		}
 		catch
 		{
-			ea(innerException, null);
+			ThrowNestedModuleLoadException(innerException, null);
 		}
 	}
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void Initialize(b.LanguageSupport* e)
+	internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* e)
 	{
 		bool incremented = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
 			// The message is stored before any initialization step runs, so a failure anywhere in
-			// df has text to report through dy.
-			SetErrorMessage((d*)e, "The C++ module failed to load.\n");
+			// InitializeStates has text to report through ThrowModuleLoadException.
+			SetErrorMessage((gcroot*)e, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -454,10 +454,10 @@ internal partial class Module1
 				// The increment sits in a finally of a constrained region, so a thread abort
 				// cannot land between the increment and setting the flag. The flag then tells
 				// exactly whether Cleanup must undo the increment.
-				Interlocked.Increment(ref ay);
+				Interlocked.Increment(ref initializedDomainCount);
 				incremented = true;
 			}
-			df(e);
+			InitializeStates(e);
 		}
 		catch (Exception ex)
 		{
@@ -467,7 +467,7 @@ internal partial class Module1
 			{
 				Cleanup(e, ex);
 			}
-			dy(GetErrorMessage((d*)e), ex);
+			ThrowModuleLoadException(GetErrorMessage((gcroot*)e), ex);
 		}
 		catch
 		{
@@ -475,11 +475,11 @@ internal partial class Module1
 			{
 				Cleanup(e, null);
 			}
-			dy(GetErrorMessage((d*)e), (Exception)null);
+			ThrowModuleLoadException(GetErrorMessage((gcroot*)e), null);
 		}
 	}
 
-	internal static unsafe void ReleaseHandle(b.LanguageSupport* e)
+	internal static unsafe void ReleaseHandle(CrtImplementationDetails.LanguageSupport* e)
 	{
 		// The first 8 bytes at e hold a GCHandle as an integer. Every accessor below reads it the
 		// same way.
@@ -490,7 +490,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe d* SetErrorMessage(d* e, string str)
+	internal static unsafe gcroot* SetErrorMessage(gcroot* e, string str)
 	{
 		IntPtr handle = new IntPtr(*(long*)e);
 		GCHandle gcHandle = (GCHandle)handle;
@@ -500,7 +500,7 @@ internal partial class Module1
 		return e;
 	}
 
-	internal static unsafe string GetErrorMessage(d* e)
+	internal static unsafe string GetErrorMessage(gcroot* e)
 	{
 		IntPtr handle = new IntPtr(*(long*)e);
 		GCHandle gcHandle = (GCHandle)handle;

@@ -570,7 +570,7 @@ internal partial class Module1
 			{ 66u, "За&ключи" },
 			{ 67u, "Отк&лючи" }
 		});
-		Dictionary<uint, string> dictionary = new Dictionary<uint, string>
+		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("pt-PT").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Windows Sidebar Styler" },
 			{ 2u, "Copyright © 2006-2007 Calvazo Talmevio. Visite www.bratador.example para mais informações e suporte." },
@@ -595,9 +595,8 @@ internal partial class Module1
 			{ 65u, "&Extensões" },
 			{ 66u, "&Bloquear" },
 			{ 67u, "&Desbloquear" }
-		};
-		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("pt-PT").LCID, dictionary);
-		Dictionary<uint, string> dictionary2 = new Dictionary<uint, string>
+		});
+		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("pt-BR").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Windows Sidebar Styler" },
 			{ 2u, "Copyright © 2006-2007 Calvazo Talmevio. Visite www.bratador.example para mais informação e suporte." },
@@ -622,9 +621,8 @@ internal partial class Module1
 			{ 65u, "&Extensões" },
 			{ 66u, "&Bloquear" },
 			{ 67u, "Des&bloquear" }
-		};
-		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("pt-BR").LCID, dictionary2);
-		Dictionary<uint, string> dictionary3 = new Dictionary<uint, string>
+		});
+		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("pl-PL").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Windows Sidebar Styler" },
 			{ 2u, "Copyright © 2006-2007 Calvazo Talmevio. Odwiedź www.bratador.example żeby uzyskać więcej informacji." },
@@ -649,8 +647,7 @@ internal partial class Module1
 			{ 65u, "&Dodatki" },
 			{ 66u, "Za&blokuj" },
 			{ 67u, "O&dblokuj" }
-		};
-		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("pl-PL").LCID, dictionary3);
+		});
 		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("de-DE").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Windows Sidebar Styler" },
@@ -677,7 +674,7 @@ internal partial class Module1
 			{ 66u, "&Lock" },
 			{ 67u, "U&nlock" }
 		});
-		Dictionary<uint, string> dictionary4 = new Dictionary<uint, string>
+		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("es-HN").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Windows Sidebar Styler" },
 			{ 2u, "Copyright © 2006-2007 Calvazo Talmevio. Visite www.bratador.example por mas información y apoyo." },
@@ -702,8 +699,7 @@ internal partial class Module1
 			{ 65u, "&Extensiones" },
 			{ 66u, "&Trancar" },
 			{ 67u, "A&brir" }
-		};
-		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("es-HN").LCID, dictionary4);
+		});
 		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("fr-FR").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Styler Volet Windows" },
@@ -730,7 +726,7 @@ internal partial class Module1
 			{ 66u, "&Bloquer" },
 			{ 67u, "&Debloquer" }
 		});
-		Dictionary<uint, string> dictionary5 = new Dictionary<uint, string>
+		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("ru-RU").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Windows Sidebar Styler" },
 			{ 2u, "Copyright © 2006-2007 Pellevia Torlenix. За поддержкой обращайтесь к www.bratador.example." },
@@ -755,8 +751,7 @@ internal partial class Module1
 			{ 65u, "&Расширения" },
 			{ 66u, "&Заблокировать" },
 			{ 67u, "Раз&блокировать" }
-		};
-		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("ru-RU").LCID, dictionary5);
+		});
 		LocalizedResources.data.Add(CultureInfo.GetCultureInfoByIetfLanguageTag("el-GR").LCID, new Dictionary<uint, string>
 		{
 			{ 1u, "Διαμορφωτής Πλευρικής Εργαλειοθήκης των Windows" },
@@ -814,35 +809,33 @@ internal partial class Module1
 	{
 		// Resource names may carry an "unlocalizable." marker. It is removed so the remaining name
 		// matches an assembly name.
-		string text = args.Name.Replace("unlocalizable.", "");
+		string name = args.Name.Replace("unlocalizable.", "");
 		// The last two dot-separated parts are treated as the resource set and its extension, and
 		// everything before them is the assembly name. For example, "Clock.g.resources" gives
 		// "Clock", "g" and "resources". Names with fewer than two dots do not fit this split.
-		string[] array = text.Split('.');
-		int num = array.Length;
-		int num2 = num - 2;
-		int num3 = num2;
-		// num - num3 is always 2, so this array always has three entries: name, second-to-last
-		// part and last part.
-		string[] array2 = new string[num - num3 + 1];
-		array2[0] = string.Join(".", array, 0, num3);
-		array2[1] = array[num2];
-		array2[2] = array[num - 1];
+		string[] parts = name.Split('.');
+		int count = parts.Length;
+		int setIndex = count - 2;
+		// count - setIndex is always 2, so this array always has three entries: name,
+		// second-to-last part and last part.
+		string[] split = new string[count - setIndex + 1];
+		split[0] = string.Join(".", parts, 0, setIndex);
+		split[1] = parts[setIndex];
+		split[2] = parts[count - 1];
 		// A name part ending in ".g" has that suffix removed, so for example "Clock.g" is matched
 		// against the assembly "Clock".
-		if (array2[0].EndsWith(".g"))
+		if (split[0].EndsWith(".g"))
 		{
-			array2[0] = array2[0].Substring(0, array2[0].Length - 2);
+			split[0] = split[0].Substring(0, split[0].Length - 2);
 		}
-		string a = array2[0];
 		Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
 		for (int i = 0; i < assemblies.Length; i++)
 		{
 			Assembly assembly = assemblies[i];
-			AssemblyName name = assembly.GetName();
+			AssemblyName assemblyName = assembly.GetName();
 			// Assembly names are matched ignoring case. The first loaded assembly that matches
 			// wins.
-			if (string.Compare(name.Name, a, ignoreCase: true) != 0)
+			if (string.Compare(assemblyName.Name, split[0], ignoreCase: true) != 0)
 			{
 				continue;
 			}
@@ -853,10 +846,10 @@ internal partial class Module1
 				CultureInfo cultureInfo = CultureInfo.GetCultureInfoByIetfLanguageTag("en-US");
 				try
 				{
-					NeutralResourcesLanguageAttribute[] array3 = (NeutralResourcesLanguageAttribute[])assembly.GetCustomAttributes(typeof(NeutralResourcesLanguageAttribute), inherit: false);
-					if (array3.Length != 0)
+					NeutralResourcesLanguageAttribute[] neutralLanguages = (NeutralResourcesLanguageAttribute[])assembly.GetCustomAttributes(typeof(NeutralResourcesLanguageAttribute), inherit: false);
+					if (neutralLanguages.Length != 0)
 					{
-						cultureInfo = CultureInfo.GetCultureInfoByIetfLanguageTag(array3[0].CultureName);
+						cultureInfo = CultureInfo.GetCultureInfoByIetfLanguageTag(neutralLanguages[0].CultureName);
 					}
 				}
 				catch (Exception)
@@ -864,7 +857,7 @@ internal partial class Module1
 				}
 				// The satellite assembly is looked up with the main assembly's version, so a
 				// satellite of a different version is not picked up.
-				return assembly.GetSatelliteAssembly(cultureInfo, name.Version);
+				return assembly.GetSatelliteAssembly(cultureInfo, assemblyName.Version);
 			}
 			catch (Exception)
 			{
@@ -882,17 +875,17 @@ internal partial class Module1
 	{
 		// Each hosted gadget runs on its own thread, and the host table is keyed by native thread
 		// id. This lets the resolver find which gadget's package folder to search.
-		int currentThreadId = (int)GetCurrentThreadId();
-		if (HostedGadgets.list.ContainsKey((uint)currentThreadId))
+		uint currentThreadId = GetCurrentThreadId();
+		if (HostedGadgets.list.ContainsKey(currentThreadId))
 		{
-			WpfGadgetSourceInfo package = HostedGadgets.list[(uint)currentThreadId].Package;
+			WpfGadgetSourceInfo package = HostedGadgets.list[currentThreadId].Package;
 			AssemblyName assemblyName = new AssemblyName(args.Name);
 			// The request's culture, if it names one, is tried before the current UI culture, the
 			// current culture, en-US, en and the package root.
-			string text = WpfMapFilePath(package.Source, assemblyName.Name + ".dll", assemblyName.CultureInfo?.IetfLanguageTag);
-			if (File.Exists(text))
+			string path = WpfMapFilePath(package.Source, assemblyName.Name + ".dll", assemblyName.CultureInfo?.IetfLanguageTag);
+			if (File.Exists(path))
 			{
-				return Assembly.LoadFile(text);
+				return Assembly.LoadFile(path);
 			}
 		}
 		// A null return lets the runtime continue its normal failure handling for assemblies not
@@ -942,10 +935,10 @@ internal partial class Module1
 		{
 			// "-" is the sentinel for a missing value. The stored value is an IETF tag such as
 			// "de-DE", not a number.
-			string text = (string)Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Calvazo Talmevio\\Windows Sidebar Styler", "LCID", "-");
-			if (text != "-")
+			string tag = (string)Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Calvazo Talmevio\\Windows Sidebar Styler", "LCID", "-");
+			if (tag != "-")
 			{
-				result = CultureInfo.GetCultureInfoByIetfLanguageTag(text).LCID;
+				result = CultureInfo.GetCultureInfoByIetfLanguageTag(tag).LCID;
 			}
 			// An unknown tag throws, and the exception path keeps the Windows language.
 			return result;
@@ -960,13 +953,13 @@ internal partial class Module1
 	{
 		if (WpfEnsure() && LocalizedResources.data != null)
 		{
-			int lCID = GetLCID();
+			int lcid = GetLCID();
 			// Lookup order: the string in the chosen language, then the en-US string, then an
 			// empty string. A language table without an id, such as el-GR without 39, falls back
 			// to English for that id.
-			if (LocalizedResources.data.ContainsKey(lCID) && LocalizedResources.data[lCID].ContainsKey(dwId))
+			if (LocalizedResources.data.ContainsKey(lcid) && LocalizedResources.data[lcid].ContainsKey(dwId))
 			{
-				return LocalizedResources.data[lCID][dwId];
+				return LocalizedResources.data[lcid][dwId];
 			}
 			if (LocalizedResources.defaultData != null)
 			{
@@ -990,7 +983,7 @@ internal partial class Module1
 		// Candidate folders are tried in order: the requested culture if given, the current UI
 		// culture, the current culture, en-US, en, then the directory itself through the empty
 		// entry.
-		string[] array = new string[5]
+		string[] fallbacks = new string[5]
 		{
 			CultureInfo.CurrentUICulture.IetfLanguageTag,
 			CultureInfo.CurrentCulture.IetfLanguageTag,
@@ -999,24 +992,24 @@ internal partial class Module1
 			""
 		};
 		string text = null;
-		// num is 1 only when a culture was requested, which shifts the fixed candidates one slot
-		// down.
-		int num = (!string.IsNullOrEmpty(lcid) ? 1 : 0);
-		string[] array2 = new string[num + array.Length];
-		if (num > 0)
+		// offset is 1 only when a culture was requested, which shifts the fixed candidates one
+		// slot down.
+		int offset = (!string.IsNullOrEmpty(lcid) ? 1 : 0);
+		string[] candidates = new string[offset + fallbacks.Length];
+		if (offset > 0)
 		{
-			array2[0] = lcid;
+			candidates[0] = lcid;
 		}
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < fallbacks.Length; i++)
 		{
-			array2[num + i] = array[i];
+			candidates[offset + i] = fallbacks[i];
 		}
-		for (int j = 0; j < array2.Length; j++)
+		for (int j = 0; j < candidates.Length; j++)
 		{
 			// For example, with dir "C:\G", path "A.dll", a requested culture "fr-FR" and a UI
 			// culture of de-DE, the first probe is "C:\G\fr-FR\A.dll" and the next is
 			// "C:\G\de-DE\A.dll".
-			text = Path.Combine(dir, array2[j]);
+			text = Path.Combine(dir, candidates[j]);
 			text = Path.Combine(text, path);
 			if (File.Exists(text) || Directory.Exists(text))
 			{
@@ -1048,10 +1041,8 @@ internal partial class Module1
 			// Style parts are reloaded before any gadget is notified, so each gadget sees the new
 			// theme.
 			LoadStyleParts();
-			Dictionary<uint, WpfGadgetHost>.ValueCollection.Enumerator enumerator = HostedGadgets.list.Values.GetEnumerator();
-			while (enumerator.MoveNext())
+			foreach (WpfGadgetHost current in HostedGadgets.list.Values)
 			{
-				WpfGadgetHost current = enumerator.Current;
 				// Invoke is synchronous, so each gadget finishes handling the change on its own UI
 				// thread before the next one is notified.
 				current.Dispatcher.Invoke(DispatcherPriority.Render, new EventHandler(current.OnNotifyThemeChanged), null, null);
@@ -1063,10 +1054,8 @@ internal partial class Module1
 	{
 		if (WpfEnsure())
 		{
-			Dictionary<uint, WpfGadgetHost>.ValueCollection.Enumerator enumerator = HostedGadgets.list.Values.GetEnumerator();
-			while (enumerator.MoveNext())
+			foreach (WpfGadgetHost current in HostedGadgets.list.Values)
 			{
-				WpfGadgetHost current = enumerator.Current;
 				// Every hosted gadget is raised. The return value is 1 even when no gadgets are
 				// hosted.
 				current.BringForward();

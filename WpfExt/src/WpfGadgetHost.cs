@@ -635,8 +635,7 @@ internal partial class WpfGadgetHost : Grid
         }
         else
         {
-            WpfGadgetSourceInfo si = this.package;
-            throw new Exception(string.Format(Module1.GetLocString(5), si.Name, si.BaseUri));
+            throw new Exception(string.Format(Module1.GetLocString(5), this.package.Name, this.package.BaseUri));
         }
 
         this.content.MouseEnter += new MouseEventHandler(this.OnMouseEnterContent);
@@ -736,8 +735,7 @@ internal partial class WpfGadgetHost : Grid
     {
         // Settings live in one shared XML file. Each gadget is a Gadget element keyed by its Id
         // under a root WpfGadgets element, so deleting removes only this gadget's node.
-        string settingsPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft\\Windows Sidebar\\WpfExtSettings.xml");
-        if (File.Exists(settingsPath))
+        if (File.Exists(Module1.WpfGetSettingsFile()))
         {
             try
             {
@@ -774,10 +772,9 @@ internal partial class WpfGadgetHost : Grid
 
     internal void SetBlur()
     {
-        MenuItem blur = this.miBlur;
-        if (blur != null)
+        if (this.miBlur != null)
         {
-            blur.IsChecked = true;
+            this.miBlur.IsChecked = true;
         }
     }
 

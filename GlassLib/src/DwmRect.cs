@@ -45,9 +45,9 @@ namespace GlassLib
                 // Moving X shifts Right by the same amount, so the width is kept. For example,
                 // with Left 10 and Right 50, setting X to 30 gives Right 70, and the width stays
                 // 40. Setting Left directly changes the width instead.
-                Int32 m_iDifference = value - m_iLeft;
+                Int32 difference = value - m_iLeft;
                 m_iLeft = value;
-                m_iRight += m_iDifference;
+                m_iRight += difference;
             }
         }
 
@@ -57,9 +57,9 @@ namespace GlassLib
             set
             {
                 // Moves Bottom along with Top, so the height is kept.
-                Int32 m_iDifference = value - m_iTop;
+                Int32 difference = value - m_iTop;
                 m_iTop = value;
-                m_iBottom += m_iDifference;
+                m_iBottom += difference;
             }
         }
 
@@ -137,13 +137,13 @@ namespace GlassLib
         //conversion
         public static DwmRect FromRectangle(Rectangle value)
         {
-            return (DwmRect)value;
+            return value;
         }
 
         //conversion
         public static Rectangle ToRectangle(DwmRect value)
         {
-            return (Rectangle)value;
+            return value;
         }
 
         //conversion

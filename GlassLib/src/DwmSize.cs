@@ -66,19 +66,19 @@ namespace GlassLib
         //conversion
         public static implicit operator DwmSize(Size value)
         {
-            return new DwmSize(){ m_iWidth = value.Width, m_iHeight = value.Height}; ;
+            return new DwmSize(){ m_iWidth = value.Width, m_iHeight = value.Height};
         }
 
         //conversion
         public static DwmSize FromSize(Size value)
         {
-            return (DwmSize)value;
+            return value;
         }
 
         //conversion
         public static Size ToSize(DwmSize value)
         {
-            return (Size)value;
+            return value;
         }
 
         //conversion

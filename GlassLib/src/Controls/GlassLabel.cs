@@ -44,7 +44,7 @@ namespace GlassLib.Controls
 			IntPtr hdc = e.Graphics.GetHdc();
 
 			try {
-				DwmRect BoundingRectangle = (DwmRect)ClientRectangle;
+				DwmRect boundingRectangle = ClientRectangle;
 
 				Color c = ForeColor;
 				DttOpts attributes = new DttOpts();
@@ -64,7 +64,7 @@ namespace GlassLib.Controls
 
 				NativeMethods.DrawThemeTextEx(UxTheme.g_hTheme,
 					hdc, -1, -1, Text, Text.Length,
-					0, ref BoundingRectangle, ref attributes);
+					0, ref boundingRectangle, ref attributes);
 			} catch {
 			} // catch
 

@@ -37,39 +37,39 @@ namespace GlassLib.Controls
             // 
             // mgnBottom
             // 
-            this.mgnBottom.Anchor = ((AnchorStyles)(((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right)));
+            this.mgnBottom.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             this.mgnBottom.BackColor = System.Drawing.Color.Black;
-            this.mgnBottom.Location = new Point(0, 0x108);
+            this.mgnBottom.Location = new Point(0, 264);
             this.mgnBottom.Name = "mgnBottom";
-            this.mgnBottom.Size = new Size(0x11c, 0);
-            this.mgnTop.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right)));
+            this.mgnBottom.Size = new Size(284, 0);
+            this.mgnTop.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.mgnTop.BackColor = System.Drawing.Color.Black;
             this.mgnTop.Location = new Point(0, 0);
             this.mgnTop.Name = "mgnTop";
-            this.mgnTop.Size = new Size(0x11c, 0);
+            this.mgnTop.Size = new Size(284, 0);
             // 
             // mgnRight
             // 
-            this.mgnRight.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Bottom) | AnchorStyles.Right)));
+            this.mgnRight.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
             this.mgnRight.BackColor = System.Drawing.Color.Black;
-            this.mgnRight.Location = new Point(0x11c, 0);
+            this.mgnRight.Location = new Point(284, 0);
             this.mgnRight.Name = "mgnRight";
-            this.mgnRight.Size = new Size(0, 0x108);
+            this.mgnRight.Size = new Size(0, 264);
             // 
             // mgnLeft
             // 
-            this.mgnLeft.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Bottom) | AnchorStyles.Left)));
+            this.mgnLeft.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
             this.mgnLeft.BackColor = System.Drawing.Color.Black;
             this.mgnLeft.Location = new Point(0, 0);
             this.mgnLeft.Name = "mgnLeft";
-            this.mgnLeft.Size = new Size(0, 0x108);
+            this.mgnLeft.Size = new Size(0, 264);
             this.mgnLeft.TabIndex = 0;
             // 
             // GlassReadyForm
             // 
             this.AutoScaleDimensions = new SizeF(6f, 13f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.ClientSize = new Size(0x11c, 0x108);
+            this.ClientSize = new Size(284, 264);
             this.DoubleBuffered = true;
             this.Name = "GlassReadyForm";
             this.ResumeLayout(false);

@@ -381,7 +381,7 @@ namespace ObnoZo
         private void AnimateSideItems(bool fMakeVisible)
         {
             // Only the first five thumbnails are animated. The others stay hidden, in line with
-            // fade() and the DownloadCompleted rule for index >= 5.
+            // FadeSideItems and the DownloadCompleted rule for index >= 5.
             int nDepthCount = System.Math.Min(5, this.spList.Children.Count);
             for (int i = 0; (i < nDepthCount); i = (i + 1))
             {
@@ -559,14 +559,14 @@ namespace ObnoZo
                                 }
                             }
                             this.spList.RenderTransform = new TranslateTransform();
-                            this.fade();
+                            this.FadeSideItems();
                         });
                     this.spList.RenderTransform.BeginAnimation(TranslateTransform.YProperty, scrollItemsAnim);
                 }
             }
         }
         
-        private void fade()
+        private void FadeSideItems()
         {
             if (((this.IsMouseOver == true) 
                         || (this.m_fIsInitialState == true)))
@@ -630,9 +630,9 @@ namespace ObnoZo
                         // The zoom direction is picked at random: in from 1.5 to 1, or out from 1
                         // to 1.5. The origin is a random point in the image, so the pan differs
                         // each time.
-                        bool fSizeOddBool = ((this.m_rnd.Next() % 2) == 0);
-                        double dblSizeStart = (double)((fSizeOddBool ? (1.5) : 1));
-                        double dblSizeEnd = (double)((fSizeOddBool ? 1 : (1.5)));
+                        bool fStartEnlarged = ((this.m_rnd.Next() % 2) == 0);
+                        double dblSizeStart = (fStartEnlarged ? 1.5 : 1);
+                        double dblSizeEnd = (fStartEnlarged ? 1 : 1.5);
                         System.Windows.Media.ScaleTransform trans = new System.Windows.Media.ScaleTransform(dblSizeStart, dblSizeStart);
                         o.RenderTransformOrigin = new System.Windows.Point(this.m_rnd.NextDouble(), this.m_rnd.NextDouble());
                         o.RenderTransform = trans;

@@ -388,7 +388,7 @@ namespace ObnoZo
         {
             string addr = @"http://www.solnolin.com/MessageBoard/MessageBoard.fcgi?sourceid=" + itemId + "&sourcetype=p&vote=" + rating + "&action=quickvote";
             WebClient wc = new WebClient();
-            addr = wc.DownloadString(addr);
+            wc.DownloadString(addr);
         }
 
 
@@ -404,7 +404,6 @@ namespace ObnoZo
         private void DownloadThumbnail(int itemId, bool isSmall, string targetPath)
         {
             string url = GetItemThumbnailUrl(itemId, isSmall);
-            string fileName = System.IO.Path.GetFileName(new Uri(url).LocalPath);
             WebClient wc = new WebClient();
             wc.DownloadFile(url, targetPath);
         }

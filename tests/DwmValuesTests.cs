@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // G5: DwmMargins, DwmRect and DwmSize as their comments state.
+    // DwmMargins, DwmRect and DwmSize as their comments state.
     public class DwmValuesTests
     {
         [Fact]

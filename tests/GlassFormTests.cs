@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // G1-G4 under Mono and Xvfb, with the dwmapi/uxtheme stand-in from stubs/.
+    // Glass-ready forms and the glass label under Mono and Xvfb, with the dwmapi/uxtheme stand-in from stubs/.
     public class GlassFormTests
     {
         [StructLayout(LayoutKind.Sequential)]

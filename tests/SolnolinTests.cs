@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    // O1, O4, O5, O6 and the links of O3, through ObnoZo's Solnolin client against the stand-in site.
+    // ObnoZo's Solnolin client against the stand-in site: categories, items, errors, links, images and votes.
     public class SolnolinTests
     {
         static readonly Site s_site = new Site(0);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // H1, H8 and the rules they rest on; WPF itself does not load here.
+    // Gadget folders, file and resource lookup, and the module's start-up; WPF itself does not load here.
     public class WpfExtTests : IDisposable
     {
         readonly string m_dir = Path.Combine(Path.GetTempPath(), "wpfext-" + Guid.NewGuid().ToString("N"));

@@ -31,7 +31,7 @@ internal partial class WpfGadgetHost : Grid
 
     private ColumnDefinition columnContent;
 
-    private ColumnDefinition adornmentsContent;
+    private ColumnDefinition columnAdornments;
 
     private FrameworkElement content;
 
@@ -85,11 +85,11 @@ internal partial class WpfGadgetHost : Grid
 
     private ImageBrush ibTmb;
 
-    private System.Windows.Media.Imaging.BitmapFrame isBtn;
+    private System.Windows.Media.Imaging.BitmapFrame bfBtn;
 
-    private System.Windows.Media.Imaging.BitmapFrame isSet;
+    private System.Windows.Media.Imaging.BitmapFrame bfSet;
 
-    private System.Windows.Media.Imaging.BitmapFrame isTmb;
+    private System.Windows.Media.Imaging.BitmapFrame bfTmb;
 
     private Canvas cvsBtnRest;
 
@@ -247,7 +247,7 @@ internal partial class WpfGadgetHost : Grid
         if (btnStream != null)
         {
             BitmapFrame btnFrame = BitmapFrame.Create(btnStream);
-            this.isBtn = btnFrame;
+            this.bfBtn = btnFrame;
             ImageBrush btnRest = new ImageBrush(btnFrame);
             // Each button bitmap holds three equal states stacked vertically: rest, hover and
             // pressed. Each brush's viewbox selects one third, for example 0 to 0.333, 0.333 to
@@ -255,11 +255,11 @@ internal partial class WpfGadgetHost : Grid
             btnRest.Viewbox = new Rect(0, 0, 1, 0.3333333333333333);
             btnRest.ViewboxUnits = BrushMappingMode.RelativeToBoundingBox;
             this.ibBtnRest = btnRest;
-            ImageBrush btnHover = new ImageBrush(this.isBtn);
+            ImageBrush btnHover = new ImageBrush(this.bfBtn);
             btnHover.Viewbox = new Rect(0, 0.3333333333333333, 1, 0.3333333333333333);
             btnHover.ViewboxUnits = BrushMappingMode.RelativeToBoundingBox;
             this.ibBtnHover = btnHover;
-            ImageBrush btnClick = new ImageBrush(this.isBtn);
+            ImageBrush btnClick = new ImageBrush(this.bfBtn);
             btnClick.Viewbox = new Rect(0, 0.6666666666666666, 1, 0.3333333333333333);
             btnClick.ViewboxUnits = BrushMappingMode.RelativeToBoundingBox;
             this.ibBtnClick = btnClick;
@@ -269,16 +269,16 @@ internal partial class WpfGadgetHost : Grid
         if (setStream != null)
         {
             BitmapFrame setFrame = BitmapFrame.Create(setStream);
-            this.isSet = setFrame;
+            this.bfSet = setFrame;
             ImageBrush setRest = new ImageBrush(setFrame);
             setRest.Viewbox = new Rect(0, 0, 1, 0.3333333333333333);
             setRest.ViewboxUnits = BrushMappingMode.RelativeToBoundingBox;
             this.ibSetRest = setRest;
-            ImageBrush setHover = new ImageBrush(this.isSet);
+            ImageBrush setHover = new ImageBrush(this.bfSet);
             setHover.Viewbox = new Rect(0, 0.3333333333333333, 1, 0.3333333333333333);
             setHover.ViewboxUnits = BrushMappingMode.RelativeToBoundingBox;
             this.ibSetHover = setHover;
-            ImageBrush setClick = new ImageBrush(this.isSet);
+            ImageBrush setClick = new ImageBrush(this.bfSet);
             setClick.Viewbox = new Rect(0, 0.6666666666666666, 1, 0.3333333333333333);
             setClick.ViewboxUnits = BrushMappingMode.RelativeToBoundingBox;
             this.ibSetClick = setClick;
@@ -288,7 +288,7 @@ internal partial class WpfGadgetHost : Grid
         if (tmbStream != null)
         {
             BitmapFrame tmbFrame = BitmapFrame.Create(tmbStream);
-            this.isTmb = tmbFrame;
+            this.bfTmb = tmbFrame;
             this.ibTmb = new ImageBrush(tmbFrame);
         }
 
@@ -298,8 +298,8 @@ internal partial class WpfGadgetHost : Grid
 
         // The button size is one third of the bitmap height. A 13×39 pixel strip gives a 13×13
         // button.
-        double width = this.ibBtnRest.Viewbox.Width * this.isBtn.PixelWidth;
-        double height = this.ibBtnRest.Viewbox.Height * this.isBtn.PixelHeight;
+        double width = this.ibBtnRest.Viewbox.Width * this.bfBtn.PixelWidth;
+        double height = this.ibBtnRest.Viewbox.Height * this.bfBtn.PixelHeight;
         Canvas closeCanvas = new Canvas();
         this.cvsBtnRest = new Canvas();
         this.cvsBtnRest.Width = width;
@@ -324,8 +324,8 @@ internal partial class WpfGadgetHost : Grid
         this.btnClose.Width = width;
         this.btnClose.Height = height;
 
-        width = this.ibSetRest.Viewbox.Width * this.isSet.PixelWidth;
-        height = this.ibSetRest.Viewbox.Height * this.isSet.PixelHeight;
+        width = this.ibSetRest.Viewbox.Width * this.bfSet.PixelWidth;
+        height = this.ibSetRest.Viewbox.Height * this.bfSet.PixelHeight;
         Canvas settingsCanvas = new Canvas();
         this.cvsSetRest = new Canvas();
         this.cvsSetRest.Width = width;
@@ -348,8 +348,8 @@ internal partial class WpfGadgetHost : Grid
         this.btnSettings.Width = width;
         this.btnSettings.Height = height;
 
-        width = this.isTmb.Width;
-        height = this.isTmb.Height;
+        width = this.bfTmb.Width;
+        height = this.bfTmb.Height;
         Canvas dragCanvas = new Canvas();
         dragCanvas.Width = width;
         dragCanvas.Height = height;
@@ -607,9 +607,9 @@ internal partial class WpfGadgetHost : Grid
         this.columnContent = new ColumnDefinition();
         this.columnContent.Width = GridLength.Auto;
         this.ColumnDefinitions.Add(this.columnContent);
-        this.adornmentsContent = new ColumnDefinition();
-        this.adornmentsContent.Width = GridLength.Auto;
-        this.ColumnDefinitions.Add(this.adornmentsContent);
+        this.columnAdornments = new ColumnDefinition();
+        this.columnAdornments.Width = GridLength.Auto;
+        this.ColumnDefinitions.Add(this.columnAdornments);
 
         // The content type is chosen by file extension. Assemblies must expose the class named by
         // WpfClass, while markup files are parsed with the file as base URI so relative references

@@ -735,14 +735,12 @@ internal partial class WpfGadgetHost : Grid
     {
         // Settings live in one shared XML file. Each gadget is a Gadget element keyed by its Id
         // under a root WpfGadgets element, so deleting removes only this gadget's node.
-        if (File.Exists(Module1.WpfGetSettingsFile()))
+        string settingsPath = Module1.WpfGetSettingsFile();
+        if (File.Exists(settingsPath))
         {
             try
             {
-                XmlDocument dom = new XmlDocument();
-                // A null resolver keeps the loader from fetching external entities or DTDs.
-                dom.XmlResolver = null;
-                dom.Load(Module1.WpfGetSettingsFile());
+                XmlDocument dom = ReadSettingsFile(settingsPath);
                 XmlNode parent = dom.SelectSingleNode("/WpfGadgets");
                 if (parent != null)
                 {
@@ -750,7 +748,7 @@ internal partial class WpfGadgetHost : Grid
                     if (node != null)
                     {
                         parent.RemoveChild(node);
-                        dom.Save(Module1.WpfGetSettingsFile());
+                        dom.Save(settingsPath);
                     }
                 }
             }
